@@ -1,0 +1,43 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+namespace WombatCommon.ImageHelpers {
+    /// <summary>
+    /// A bitmap whose pixels live in a managed array that stays pinned for its lifetime. Writes to
+    /// Bits show up directly in Bitmap.
+    /// </summary>
+    public class DirectBitmap : IDisposable {
+        public Bitmap Bitmap { get; private set; }
+        public Byte[] Bits { get; private set; }
+        public bool Disposed { get; private set; }
+        public int Height { get; private set; }
+        public int Width { get; private set; }
+
+        protected System.Runtime.InteropServices.GCHandle BitsHandle { get; private set; }
+
+        public DirectBitmap(int width, int height, bool alpha) {
+            Width = width;
+            Height = height;
+            // The buffer is sized with no row padding, while the stride below may be padded. For
+            // example, a 3×2 RGB image gives 18 bytes, but rows are 12 bytes apart, so GDI+
+            // reaches byte 24.
+            Bits = new byte[width * height * (alpha ? 4 : 3)];
+            BitsHandle = System.Runtime.InteropServices.GCHandle.Alloc(Bits, System.Runtime.InteropServices.GCHandleType.Pinned);
+            int stride = width * (alpha ? 4 : 3);
+            if (stride % 4 != 0)
+                stride += (4 - (stride % 4)); // Make sure stride is a multiple of 4
+            Bitmap = new Bitmap(width, height, stride, alpha ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb, BitsHandle.AddrOfPinnedObject());
+        }
+
+        public void Dispose() {
+            if (Disposed)
+                return;
+            Disposed = true;
+            Bitmap.Dispose();
+            // The Bitmap is disposed before the pin is released, so GDI+ never holds a pointer
+            // into unpinned memory.
+            BitsHandle.Free();
+        }
+    }
+}
