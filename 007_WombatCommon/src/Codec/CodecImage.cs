@@ -161,7 +161,7 @@ namespace WombatCommon.Codec
 			{
 				if (resultItem.CodecName.StartsWith("image") || resultItem.CodecName.StartsWith("level") || resultItem.CodecName == "palette")
 				{
-					if (resultItem.Invoke == ICodec.Result.InvokeType.PreloadOnly)
+					if (resultItem.Invoke == ICodec.Result.InvokeType.Preload)
 					{
 						BakePreload(ref currentLayout, resultItem.CodecName, resultItem.Table);
 					}

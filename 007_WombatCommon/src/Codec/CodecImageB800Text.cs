@@ -39,7 +39,7 @@ namespace WombatCommon.Codec
 			// We really only need the first one beginning with "b800-text"
 			foreach (Result result in results)
 			{
-				if (result.CodecName.StartsWith("b800-text") && result.Invoke != ICodec.Result.InvokeType.PreloadOnly)
+				if (result.CodecName.StartsWith("b800-text") && result.Invoke != ICodec.Result.InvokeType.Preload)
 				{
 					// Found it
 					ICodecFinal.BakedData data = new ICodecFinal.BakedData();

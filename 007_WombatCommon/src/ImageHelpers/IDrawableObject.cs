@@ -14,7 +14,7 @@ namespace WombatCommon.ImageHelpers {
         public IDrawableObject m_parent = null;
 
         public abstract void Draw(Graphics g, int x, int y);
-        public IDrawableObject AddBitmap(DirectBitmap bitmap, int offsetX, int offsetY) {
+        public DrawableObjectBitmap AddBitmap(DirectBitmap bitmap, int offsetX, int offsetY) {
             DrawableObjectBitmap wrapper = new DrawableObjectBitmap(this, bitmap, offsetX, offsetY);
             m_children.Add(wrapper);
             return wrapper;

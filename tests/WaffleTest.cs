@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using WombatCommon;
+using WombatCommon.Codec;
+using WombatCommon.Waffle;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Wombat.Tests
+{
+	/// <summary>
+	/// Joins the library as a caller does: base codecs and plug-ins registered once per run, scripts
+	/// compiled from files, inputs written to a temp folder under a root ViewableObject.
+	/// </summary>
+	public abstract class WaffleTest : IDisposable
+	{
+		static bool s_registered;
+		readonly List<Module> m_modules = new List<Module>();
+		protected readonly string Dir = Path.Combine(Path.GetTempPath(), "wombat-" + Guid.NewGuid().ToString("N"));
+		protected readonly ViewableObject Root = new ViewableObject();
+
+		protected WaffleTest()
+		{
+			if (!s_registered)
+			{
+				CodecRegistry.RegisterBase();
+				AssemblyCodecRegistry.LoadAssemblies(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assemblies"));
+				s_registered = true;
+			}
+			Directory.CreateDirectory(Dir);
+		}
+
+		public void Dispose()
+		{
+			foreach (var module in m_modules)
+				module.UnregisterWUIDs();
+			Directory.Delete(Dir, true);
+		}
+
+		protected bool TryCompile(string script, out Module module, out string message, out int line)
+		{
+			string path = Path.Combine(Dir, "script" + m_modules.Count + ".waffle");
+			File.WriteAllText(path, script);
+			module = new Module();
+			message = null;
+			line = 0;
+			bool ok = module.CompileFile(path, ref message, ref line);
+			m_modules.Add(module);
+			return ok;
+		}
+
+		protected Module Compile(string script)
+		{
+			Module module;
+			string message;
+			int line;
+			Assert.True(TryCompile(script, out module, out message, out line), message);
+			return module;
+		}
+
+		protected Module CompileFormat(string path)
+		{
+			var module = new Module();
+			string message = null;
+			int line = 0;
+			Assert.True(module.CompileFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path), ref message, ref line), message);
+			m_modules.Add(module);
+			return module;
+		}
+
+		/// <summary>
+		/// Writes the bytes to a file and returns its ViewableObject, a child of Root.
+		/// </summary>
+		protected ViewableObject Open(string name, byte[] data)
+		{
+			string path = Path.Combine(Dir, name);
+			File.WriteAllBytes(path, data);
+			var viewable = new ViewableObject { DataSource = new DataSourceFile(path), Parent = Root };
+			Root.Children.Add(viewable);
+			return viewable;
+		}
+
+		protected ViewableObject Detect(Module module, string name, byte[] data)
+		{
+			var viewable = Open(name, data);
+			viewable.Detect(module, false);
+			return viewable;
+		}
+
+		/// <summary>
+		/// Runs the detected format in View mode and returns its codec results.
+		/// </summary>
+		protected List<ICodec.Result> View(ViewableObject viewable)
+		{
+			Assert.NotNull(viewable.WUID);
+			var run = viewable.WUID.m_module.Run(viewable, viewable.WUID.m_WUID, Module.RunMode.View);
+			Assert.Null(run.Error);
+			return run.CodecResults;
+		}
+
+		protected static byte[] ReadAll(DataStreamBase stream)
+		{
+			stream.Seek(0, SeekOrigin.Begin);
+			return stream.ReadBytes((int)stream.Size);
+		}
+
+		protected static byte[] Bytes(params int[] values)
+		{
+			return values.Select(v => (byte)v).ToArray();
+		}
+	}
+}
