@@ -463,10 +463,10 @@ namespace WombatCommon
                     saveBase = saveBase.Substring(0, saveBase.LastIndexOf('.'));
                 if (WUID.MediaTypeName != null)
                 {
-                    exportLocation = exportLocation + "\\" + WUID.MediaTypeName;
+                    exportLocation = exportLocation + System.IO.Path.DirectorySeparatorChar + WUID.MediaTypeName;
                     System.IO.Directory.CreateDirectory(exportLocation);
                 }
-                ExportToFile(exportLocation + "\\" + saveBase, false); //note: can't use File.Exist to find %'s as that uses a different format
+                ExportToFile(exportLocation + System.IO.Path.DirectorySeparatorChar + saveBase, false); //note: can't use File.Exist to find %'s as that uses a different format
             }
             else if (Children.Count == 0)
             {
@@ -513,10 +513,10 @@ namespace WombatCommon
         /// </summary>
         private static string ExportSubPath(string baseDir, string name)
         {
-            string combined = baseDir + "\\" + name;
-            string root = System.IO.Path.GetFullPath(baseDir + "\\");
+            string combined = baseDir + System.IO.Path.DirectorySeparatorChar + name;
+            string root = System.IO.Path.GetFullPath(baseDir + System.IO.Path.DirectorySeparatorChar);
             if (!root.EndsWith("\\") && !root.EndsWith("/"))
-                root = root + "\\";
+                root = root + System.IO.Path.DirectorySeparatorChar;
             string full = System.IO.Path.GetFullPath(combined);
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new RuntimeCannotFindFileException(name);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
 
@@ -10,6 +11,7 @@ namespace WombatCommon.Codec
 	{
 		public override void SaveFile(ICodecFinal.BakedData data, string filename)
 		{
+			(data.Object as Bitmap).Save(filename, ImageFormat.Png);
 		}
 		
 		public override void Reset()

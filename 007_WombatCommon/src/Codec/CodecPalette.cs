@@ -115,7 +115,7 @@ namespace WombatCommon.Codec
 				tilesAcross = 16;
 			}
 			int tileHeight = (len / tilesAcross);
-			if (len % 16 != 0)
+			if (len % tilesAcross != 0)
 			{
 				tileHeight++;
 			}

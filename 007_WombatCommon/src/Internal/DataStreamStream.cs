@@ -27,6 +27,7 @@ namespace WombatCommon.Internal {
         /// The int cast limits it to streams under 2 GiB.
         /// </summary>
         public override void SaveToFile(string name) {
+            EnsureStreamOpen();
             long old = m_stream.Position;
             using (FileStream outFile = File.Create(name)) {
                 m_stream.Seek(0, SeekOrigin.Begin);
