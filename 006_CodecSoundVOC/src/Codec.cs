@@ -87,6 +87,7 @@ namespace CodecSoundVOC
             switch(sFileInfo.usFileFormat)
             {
                 case 0:
+                case 4:
                     result.WriteBytes(source.ReadBytes(lLen));
                 break;
                 case 1:
@@ -208,6 +209,7 @@ namespace CodecSoundVOC
                             sFileInfo.ucBitsPerSample = input.ReadByte();
                             sFileInfo.ucChannels = input.ReadByte();
                             sFileInfo.usFileFormat = (ushort)input.ReadUnsigned16();
+                            input.Seek(4, SeekOrigin.Current); // reserved
 
                             WriteVOCData(input, lLen, result);
                             break;

@@ -84,8 +84,9 @@ namespace WombatCommon.Waffle
                 context.Generator.Emit(OpCodes.Br, skipAll);
             }
 
-            // Use assembly codec
+            // Use assembly codec; plug-ins have no preload, so only the decode invokes them
             context.Generator.MarkLabel(skipUnregistered);
+            if (!m_preload)
             {
                 ValueNode.Emit(context);
                 context.Generator.Emit(OpCodes.Ldloc_1);
