@@ -101,6 +101,25 @@ namespace Wombat.Tests
 			return run.CodecResults;
 		}
 
+		/// <summary>
+		/// Runs a one-format script, file-format "t" around the body, on the bytes in View mode.
+		/// </summary>
+		protected Module.RunResult RunFormat(string body, byte[] data)
+		{
+			var viewable = Detect(Compile("file-format \"t\" {\n" + body + "\n}"), "in" + Root.Children.Count + ".bin", data);
+			return viewable.WUID.m_module.Run(viewable, "t", Module.RunMode.View);
+		}
+
+		/// <summary>
+		/// The values the body declared, from a run that must not fail.
+		/// </summary>
+		protected SymbolTable Values(string body, byte[] data)
+		{
+			var run = RunFormat(body, data);
+			Assert.Null(run.Error);
+			return (SymbolTable)run.Table.Get("file-format");
+		}
+
 		protected static byte[] ReadAll(DataStreamBase stream)
 		{
 			stream.Seek(0, SeekOrigin.Begin);

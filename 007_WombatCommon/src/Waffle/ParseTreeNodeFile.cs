@@ -12,6 +12,7 @@ namespace WombatCommon.Waffle
     internal class ParseTreeNodeFile : ParseTreeNode
     {
         private LoopMode m_loopMode;
+        private LocalBuilder m_scope;
 
         /// <summary>
         /// The loop mode decides how the count or condition expression is used; it can be changed
@@ -49,12 +50,16 @@ namespace WombatCommon.Waffle
         }
 
         /// <summary>
-        /// Opens or reuses an unnamed child scope and makes it current in local 0 before the block
-        /// body runs, so the body's fields land in that scope.
+        /// Opens an unnamed child of the file statement's scope and makes it current in local 0
+        /// before the block body runs, so the body's fields land in that scope. Starting from the
+        /// statement's scope and no bottom data source, a pass that skip-if cut short leaves
+        /// nothing to the next.
         /// </summary>
         private void EmitBlockA(CompileContext context)
         {
-            context.GenerateLoadSymbols();
+            context.Generator.Emit(OpCodes.Ldnull);
+            context.Generator.Emit(OpCodes.Stloc, context.m_fileDataSourceBottom);
+            context.Generator.Emit(OpCodes.Ldloc, m_scope);
             context.Generator.Emit(OpCodes.Ldstr, "");
             context.Generator.Emit(OpCodes.Callvirt, typeof(SymbolTable).GetMethod("AddOrReturnScopeDown", new Type[] { typeof(string) }));
             context.Generator.Emit(OpCodes.Stloc_0);
@@ -138,6 +143,9 @@ namespace WombatCommon.Waffle
 
         public override void Emit(CompileContext context)
         {
+            context.GenerateLoadSymbols();
+            m_scope = context.DeclareAndStoreTop(typeof(SymbolTable));
+
             switch (m_loopMode)
             {
                 case LoopMode.OnceExpression:
@@ -154,6 +162,9 @@ namespace WombatCommon.Waffle
                     EmitWhileBottom(context);
                     break;
             }
+
+            context.Generator.Emit(OpCodes.Ldloc, m_scope);
+            context.Generator.Emit(OpCodes.Stloc_0);
         }
     }
 }
