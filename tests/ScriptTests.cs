@@ -30,7 +30,6 @@ namespace Wombat.Tests
 			const string body = "unsigned8 a\nb: a * 3 + 1\nimage {\n\tformat: \"I8\"\n\twidth: 1\n\theight: 1\n}";
 			var data = Bytes(5, 1);
 			var plain = RunFormat(body, data);
-			Root.Children[0].WUID.m_module.UnregisterWUIDs();
 			Module.CompileToAssemblies = true;
 			try
 			{

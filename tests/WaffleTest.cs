@@ -102,12 +102,15 @@ namespace Wombat.Tests
 		}
 
 		/// <summary>
-		/// Runs a one-format script, file-format "t" around the body, on the bytes in View mode.
+		/// Runs a one-format script, file-format "t" around the body, on the bytes in View mode; the
+		/// format is unregistered again so that a test can run several.
 		/// </summary>
 		protected Module.RunResult RunFormat(string body, byte[] data)
 		{
-			var viewable = Detect(Compile("file-format \"t\" {\n" + body + "\n}"), "in" + Root.Children.Count + ".bin", data);
-			return viewable.WUID.m_module.Run(viewable, "t", Module.RunMode.View);
+			var module = Compile("file-format \"t\" {\n" + body + "\n}");
+			var run = module.Run(Detect(module, "in" + Root.Children.Count + ".bin", data), "t", Module.RunMode.View);
+			module.UnregisterWUIDs();
+			return run;
 		}
 
 		/// <summary>

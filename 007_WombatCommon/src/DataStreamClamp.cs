@@ -125,6 +125,10 @@ namespace WombatCommon
                 // is shared.
                 m_clampee.Seek(offset, origin);
             }
+            else if (origin == SeekOrigin.End)
+            {
+                m_clampee.Seek(m_offset + m_size + offset, SeekOrigin.Begin);
+            }
             else
                 throw new NotImplementedException();
 		}

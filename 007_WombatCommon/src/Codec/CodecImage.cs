@@ -630,7 +630,7 @@ namespace WombatCommon.Codec
 				output = new byte[checked(width * height * BytesPerPixel)];
 				for (int i = 0; i < width * height; i++)
 				{
-					byte r = 0, g = 0, b = 0, a = 0;
+					byte r = 0, g = 0, b = 0, a = (byte)(view.HasAlpha ? 0 : 0xFF);
 
 					// As we read each bit, mask off where it goes
 					for (int j = 0; j < view.Fields.Count; j++)
@@ -647,10 +647,10 @@ namespace WombatCommon.Codec
 						}
 					}
 
-					// The output is assumed to be RR GG BB AA etc
-					output[(i * BytesPerPixel)] = r;
+					// Written blue first, like the indexed output; opaque when the format has no alpha
+					output[(i * BytesPerPixel)] = b;
 					output[(i * BytesPerPixel) + 1] = g;
-					output[(i * BytesPerPixel) + 2] = b;
+					output[(i * BytesPerPixel) + 2] = r;
 					if (addAlpha)
 					{
 						output[(i * BytesPerPixel) + 3] = a;

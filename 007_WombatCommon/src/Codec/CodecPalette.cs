@@ -26,9 +26,10 @@ namespace WombatCommon.Codec
 				for (int i = 0; i < 16; i++)
 				{
 					byte b1 = input.ReadByte();
-					pal[i * 3] = (byte)(85 * (((b1 >> 4) & 2) | ((b1 >> 2) & 1)));
-					pal[i * 3 + 1] = (byte)(85 * (((b1 >> 3) & 2) | ((b1 >> 1) & 1)));
-					pal[i * 3 + 2] = (byte)(85 * (((b1 >> 2) & 2) | (b1 & 1)));
+					// Bits 0-2 are blue, green and red at two thirds, bits 3-5 the same at one third.
+					pal[i * 3] = (byte)(85 * (((b1 >> 1) & 2) | ((b1 >> 5) & 1)));
+					pal[i * 3 + 1] = (byte)(85 * ((b1 & 2) | ((b1 >> 4) & 1)));
+					pal[i * 3 + 2] = (byte)(85 * (((b1 << 1) & 2) | ((b1 >> 3) & 1)));
 				}
 				return pal;
 			}
