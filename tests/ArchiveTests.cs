@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using WombatCommon;
 using Xunit;
 
 namespace Wombat.Tests

@@ -28,7 +28,7 @@ namespace Wombat.Tests
 
 		string Export(string name, byte[] data, out ViewableObject viewable)
 		{
-			CompileFormat(Path.Combine("formats", "exe-DOS.waffle"));
+			Compile(File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "formats", "exe-DOS.waffle")));
 			var module = Compile("if (file.name like \"*.txt\") { file-format \"text\" { text } }");
 			viewable = Detect(module, name, data);
 			string output = Path.Combine(Dir, "out");

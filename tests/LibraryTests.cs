@@ -1,5 +1,4 @@
 using System.Linq;
-using WombatCommon.Codec;
 using Xunit;
 
 namespace Wombat.Tests

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using NAudio.Wave;
-using WombatCommon;
 using Xunit;
 
 namespace Wombat.Tests

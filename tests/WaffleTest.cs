@@ -61,16 +61,6 @@ namespace Wombat.Tests
 			return module;
 		}
 
-		protected Module CompileFormat(string path)
-		{
-			var module = new Module();
-			string message = null;
-			int line = 0;
-			Assert.True(module.CompileFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path), ref message, ref line), message);
-			m_modules.Add(module);
-			return module;
-		}
-
 		/// <summary>
 		/// Writes the bytes to a file and returns its ViewableObject, a child of Root.
 		/// </summary>
