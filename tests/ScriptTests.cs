@@ -24,6 +24,9 @@ namespace Wombat.Tests
 			Assert.Equal(line - 1, errorLine);
 		}
 
+		// A function whose error comes from a function it calls.
+		const string NestedFunctions = "function inner {\n\tunsigned8[8] too-many\n\twrite unsigned8 1\n}\nfunction outer {\n\tcompressed \"inner\"\n\tunsigned8 b\n\twrite unsigned8 b\n}\n";
+
 		[Fact]
 		public void CompiledToAnAssemblyAScriptRunsTheSame()
 		{
@@ -38,6 +41,8 @@ namespace Wombat.Tests
 				Assert.Null(assembled.Error);
 				Assert.Equal(16L, ((SymbolTable)assembled.Table.Get("file-format")).Get("b"));
 				Assert.Equal(ReadAll(plain.CodecResults.Single().DataStream), ReadAll(assembled.CodecResults.Single().DataStream));
+				Assert.Equal("Cannot find variable \"missing\"", RunFormat("x: missing + 1", data).Error);
+				Assert.Equal("inner: Ran out of data!", RunFormat("compressed \"outer\"", data, NestedFunctions).Error);
 			}
 			finally
 			{
@@ -260,9 +265,10 @@ file-format ""t"" {
 		[InlineData("x: 1 + \"a\"", "Operator + cannot be used on types Int64 and String")]
 		[InlineData("unsigned8 m == 7", "Signature doesn't match!")]
 		[InlineData("unsigned8[2] m\nunsigned8 past", "Ran out of data!")]
-		public void RuntimeErrorsBecomeTheRunsError(string body, string error)
+		[InlineData("compressed \"outer\"", "inner: Ran out of data!", NestedFunctions)]
+		public void RuntimeErrorsBecomeTheRunsError(string body, string error, string functions = "")
 		{
-			Assert.Equal(error, RunFormat(body, Bytes(1, 2)).Error);
+			Assert.Equal(error, RunFormat(body, Bytes(1, 2), functions).Error);
 		}
 	}
 }

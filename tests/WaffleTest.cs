@@ -92,12 +92,12 @@ namespace Wombat.Tests
 		}
 
 		/// <summary>
-		/// Runs a one-format script, file-format "t" around the body, on the bytes in View mode; the
-		/// format is unregistered again so that a test can run several.
+		/// Runs a one-format script, file-format "t" around the body after any functions, on the bytes
+		/// in View mode; the format is unregistered again so that a test can run several.
 		/// </summary>
-		protected Module.RunResult RunFormat(string body, byte[] data)
+		protected Module.RunResult RunFormat(string body, byte[] data, string functions = "")
 		{
-			var module = Compile("file-format \"t\" {\n" + body + "\n}");
+			var module = Compile(functions + "file-format \"t\" {\n" + body + "\n}");
 			var run = module.Run(Detect(module, "in" + Root.Children.Count + ".bin", data), "t", Module.RunMode.View);
 			module.UnregisterWUIDs();
 			return run;

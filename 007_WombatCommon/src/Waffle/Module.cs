@@ -311,18 +311,7 @@ namespace WombatCommon.Waffle
                 {
                     if (CompileToAssemblies)
                     {
-                        returnedObject = m_typeBuilderAssembly.CreateType().GetMethod("Main").Invoke(null,
-                                                                                                     new object[]
-                                                                                                         {
-                                                                                                             fileDataStream,
-                                                                                                             systemSymbolTable,
-                                                                                                             WUID,
-                                                                                                             (int)
-                                                                                                             runMode, source,
-                                                                                                             viewableObject,
-                                                                                                             runResult.
-                                                                                                                 CodecResults
-                                                                                                         });
+                        returnedObject = ((DynamicInvoker) Delegate.CreateDelegate(typeof (DynamicInvoker), m_typeBuilderAssembly.CreateType().GetMethod("Main"))).Invoke(fileDataStream, systemSymbolTable, WUID, (int)runMode, source, viewableObject, runResult.CodecResults);
                     }
                     else
                     {
@@ -364,7 +353,7 @@ namespace WombatCommon.Waffle
                 try
                 {
                     // Functions always run in View mode regardless of why the caller wants them.
-                    returnedObject = dynamicType.GetMethod("Main").Invoke(null, new object[] { dataStream, symbolTable, WUID, (int) RunMode.View, datasource, viewableObject, codecResults });
+                    returnedObject = ((DynamicInvoker) Delegate.CreateDelegate(typeof (DynamicInvoker), dynamicType.GetMethod("Main"))).Invoke(dataStream, symbolTable, WUID, (int) RunMode.View, datasource, viewableObject, codecResults);
                 }
                 catch (WaffleRuntimeErrorBase e)
                 {
@@ -373,8 +362,8 @@ namespace WombatCommon.Waffle
                     if (e.Function == null)
                     {
                         e.Function = WUID;
-                        throw;
                     }
+                    throw;
                 }
             }
             else
@@ -388,8 +377,8 @@ namespace WombatCommon.Waffle
                     if (e.Function == null)
                     {
                         e.Function = WUID;
-                        throw;
                     }
+                    throw;
                 }
             }
 
