@@ -67,11 +67,12 @@ if (file.name like ""*.voc"") {
 		public void VocEightBitBlockGivesItsSamplesOnceAtItsTimeConstantsRate()
 		{
 			WaveFormat format;
-			// Block 1: length 2 + 4, time constant 156 (10000 Hz), format 0.
-			byte[] samples = ExportWav("a.voc", Voc(1, 6, 0, 0, 156, 0, 10, 20, 30, 40), out format);
+			// Block 1: length 2 + 4, time constant 156 (10000 Hz), format 0; then block 3, a silence
+			// of 2 + 1 samples.
+			byte[] samples = ExportWav("a.voc", Voc(1, 6, 0, 0, 156, 0, 10, 20, 30, 40, 3, 3, 0, 0, 2, 0, 156), out format);
 
 			Assert.Equal(new WaveFormat(10000, 8, 1), format);
-			Assert.Equal(Bytes(10, 20, 30, 40), samples);
+			Assert.Equal(Bytes(10, 20, 30, 40, 0, 0, 0), samples);
 		}
 
 		[Fact]
@@ -90,11 +91,11 @@ if (file.name like ""*.voc"") {
 		{
 			WaveFormat format;
 			// Format 1: a reference byte, then two 4-bit steps a byte; step 1 adds and 9 subtracts
-			// 1 << 2.
-			byte[] samples = ExportWav("c.voc", Voc(1, 5, 0, 0, 156, 1, 0x80, 0x01, 0x09), out format);
+			// 1 << 2. The shift starts at 2, and a step of 7 raises it by one for the next step.
+			byte[] samples = ExportWav("c.voc", Voc(1, 6, 0, 0, 156, 1, 0x80, 0x01, 0x09, 0x77), out format);
 
 			Assert.Equal(new WaveFormat(10000, 8, 1), format);
-			Assert.Equal(Bytes(128, 132, 132, 128), samples);
+			Assert.Equal(Bytes(128, 132, 132, 128, 156, 212), samples);
 		}
 	}
 }

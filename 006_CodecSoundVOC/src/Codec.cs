@@ -45,7 +45,7 @@ namespace CodecSoundVOC
             else
                 reference = (byte)Math.Min(255, reference + ((sample & 0x07) << scale));
 
-            scale = Math.Max(2, Math.Min(6, scaleMap[sample & 7]));
+            scale = Math.Max(2, Math.Min(6, scale + scaleMap[sample & 7]));
 
             return reference;
         }
@@ -59,7 +59,7 @@ namespace CodecSoundVOC
             else
                 reference = (byte)Math.Min(255, reference + ((sample & 0x03) << (scale + 1)));
 
-            scale = Math.Max(2, Math.Min(6, scaleMap[sample & 7]));
+            scale = Math.Max(2, Math.Min(6, scale + scaleMap[sample & 7]));
 
             return reference;
         }
@@ -73,7 +73,7 @@ namespace CodecSoundVOC
             else
                 reference = (byte)Math.Min(255, reference + ((sample & 0x01) << (scale + 2)));
 
-            scale = Math.Max(2, Math.Min(6, scaleMap[sample & 7]));
+            scale = Math.Max(2, Math.Min(6, scale + scaleMap[sample & 7]));
 
             return reference;
         }
@@ -93,7 +93,7 @@ namespace CodecSoundVOC
                 case 1:
                     data = source.ReadBytes(lLen);
                     reference = data[0];
-                    scale = 511;
+                    scale = 2;
                     for (int i = 1; i < data.Length; i++)
                     {
                         result.WriteUnsigned8(decode_ADPCM_4_sample((byte)(data[i] >> 4), ref reference, ref scale));
@@ -103,7 +103,7 @@ namespace CodecSoundVOC
                 case 2:
                     data = source.ReadBytes(lLen);
                     reference = data[0];
-                    scale = 511;
+                    scale = 2;
                     for (int i = 1; i < data.Length; i++)
                     {
                         result.WriteUnsigned8(decode_ADPCM_3_sample((byte)((data[i] >> 5) & 7), ref reference, ref scale));
@@ -114,7 +114,7 @@ namespace CodecSoundVOC
                 case 3:
                     data = source.ReadBytes(lLen);
                     reference = data[0];
-                    scale = 511;
+                    scale = 2;
                     for (int i = 1; i < data.Length; i++)
                     {
                         result.WriteUnsigned8(decode_ADPCM_2_sample((byte)((data[i] >> 6) & 3), ref reference, ref scale));
@@ -166,7 +166,7 @@ namespace CodecSoundVOC
                             lLen = (int)input.ReadUnsigned24();
                             long samples = input.ReadUnsigned16();
                             byte timeConstant = input.ReadByte();
-                            int count = (int)((1000000 / (256 - timeConstant)) * (samples + 1));
+                            int count = (int)(samples + 1);
                             for(int i = 0; i < count; i++)
                                 result.WriteUnsigned8(0x00);
                             break;
