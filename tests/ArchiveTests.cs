@@ -115,6 +115,10 @@ file-format ""index"" {
 		decompressed-size: 9
 		compressed ""LZSS""
 	}
+	file [1] {
+		name: ""whole""
+		filename: ""data.bin""
+	}
 }
 if (file.name like ""*.txt"") {
 	file-format ""text"" {
@@ -126,10 +130,10 @@ if (file.name like ""*.idx"") {
 }
 ";
 			// LZSS flags, low bit first: three literals, then a reference of length 6 at distance 3.
-			Assert.Equal(new[] { "part0=51,52", "part1=50", "packed.txt=" + string.Join(",", Encoding.ASCII.GetBytes("abcabcabc")) },
+			Assert.Equal(new[] { "part0=51,52", "part1=50", "packed.txt=" + string.Join(",", Encoding.ASCII.GetBytes("abcabcabc")), "whole=50,51,52,53" },
 				Unpack(script, "game.idx", Bytes(1, 2, 0, 1, 0x07, 'a', 'b', 'c', 3, 0x40)));
 
-			var packed = Root.Children.Single(c => c.DataSource.Name == "game.idx").Children.Last();
+			var packed = Root.Children.Single(c => c.DataSource.Name == "game.idx").Children[2];
 			Assert.Equal("text", packed.WUID.m_WUID);
 		}
 	}

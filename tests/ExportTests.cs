@@ -3,6 +3,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using WombatCommon;
+using WombatCommon.Codec;
 using Xunit;
 
 namespace Wombat.Tests
@@ -116,6 +118,19 @@ if (file.name like ""*.scr"") {
 			Assert.Equal(Bytes(9, 8, 7), File.ReadAllBytes(Path.Combine(root, "blob.bin")));
 			Assert.Equal(Bytes(1, 2, 3), File.ReadAllBytes(Path.Combine(output, "notes.xyz")));
 			Assert.DoesNotContain(Directory.GetFileSystemEntries(Dir), p => p.Contains("\\"));
+		}
+
+		[Fact]
+		public void TextAndPropertyListsBakeEveryResult()
+		{
+			var text = (ICodecFinal)CodecRegistry.Get("text");
+			var decoded = text.Decode(new DataStreamMemory(Encoding.ASCII.GetBytes("Hi\0")), null, null);
+			Assert.Equal("Hi", text.Bake(new List<ICodec.Result> { decoded }).Object);
+
+			// Several lists give a line each, their values apart.
+			var run = RunFormat("property-list {\n\ta: 1\n\tb: 2\n}\nproperty-list {\n\ta: 3\n\tb: 4\n}", Bytes(0));
+			var baked = (CodecPropertyList.BakedResult)((ICodecFinal)CodecRegistry.Get("property-list")).Bake(run.CodecResults).Object;
+			Assert.Equal("1\t2\n3\t4\n", baked.SaveResult.Replace("\r\n", "\n"));
 		}
 
 		[Fact]

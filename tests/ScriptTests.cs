@@ -12,6 +12,7 @@ namespace Wombat.Tests
 		[InlineData("file-format \"a\" {\n\tx: 1 @ 2\n}", 2, "Invalid character '@' on line 2")]
 		[InlineData("file-format \"a\" {\n\tx: \"open\n}\n", 2, "Invalid character '\0' on line 2")]
 		[InlineData("file-format \"a\" {\n\tx: 1\n\t}}\n", 3, "Expected Identifier, but got CloseBrace instead on line 3")]
+		[InlineData("// a comment\nfile-format \"a\" {\n\tx: 1 @ 2\n}", 3, "Invalid character '@' on line 3")]
 		public void CompileErrorsGiveTheMessageAndLine(string script, int line, string message)
 		{
 			Module module;
@@ -110,6 +111,7 @@ f: 2 == 2 and 3 > 4 or !0
 g: 4 >= 4 and 3 <= 2 or 5 != 5
 s: ""n="" + 5 + ""\t\x41\""\\""
 h: ""Data.BIN"" like ""*.bin""
+i: a!=7
 ", Bytes(0));
 
 			Assert.Equal(7L, values.Get("a"));
@@ -121,6 +123,7 @@ h: ""Data.BIN"" like ""*.bin""
 			Assert.Equal(0L, values.Get("g"));
 			Assert.Equal("n=5\tA\"\\", values.Get("s"));
 			Assert.Equal(1L, values.Get("h"));
+			Assert.Equal(0L, values.Get("i"));
 		}
 
 		[Fact]
@@ -264,6 +267,7 @@ file-format ""t"" {
 		[InlineData("x: missing + 1", "Cannot find variable \"missing\"")]
 		[InlineData("x: 1 + \"a\"", "Operator + cannot be used on types Int64 and String")]
 		[InlineData("unsigned8 m == 7", "Signature doesn't match!")]
+		[InlineData("fixed-string(1) m == \"A\"", "Signature doesn't match!")]
 		[InlineData("unsigned8[2] m\nunsigned8 past", "Ran out of data!")]
 		[InlineData("compressed \"outer\"", "inner: Ran out of data!", NestedFunctions)]
 		public void RuntimeErrorsBecomeTheRunsError(string body, string error, string functions = "")

@@ -97,7 +97,7 @@ namespace WombatCommon
 		{
 			ulong value = 0;
 			for (int i = 0; i < 4; i++)
-				value += (ulong)(ReadByte() << ((3 - i) * 8));
+				value += (ulong)ReadByte() << ((3 - i) * 8);
 			return value;
 		}
 
@@ -137,6 +137,9 @@ namespace WombatCommon
 					sb.Append((char)c);
 				c = ReadByte();
 			}
+			// The last byte of a stream that ends without a terminator.
+			if (c != 0 && sb.Length < 256)
+				sb.Append((char)c);
 
 			return sb.ToString();
 		}
@@ -235,7 +238,7 @@ namespace WombatCommon
 				bitsAvailable -= 1;
 				ret <<= 1;
 				// Takes bits from the high end of the byte, most significant first.
-				ret |= cachedByte >> 7;
+				ret |= (cachedByte >> 7) & 1;
 				i++;
 				cachedByte <<= 1;
 			}
@@ -522,7 +525,8 @@ namespace WombatCommon
 		#region Navigators
 		/// <summary>
 		/// Copies count bytes from offset to the current position; if the source runs past the end,
-		/// the available bytes are repeated to fill count, as in back-reference copying.
+		/// the available bytes are repeated to fill count, as in back-reference copying. With no
+		/// byte available it reports false and writes nothing.
 		/// </summary>
 		public bool CopyBytes(long offset, System.IO.SeekOrigin origin, int count)
 		{
@@ -549,6 +553,9 @@ namespace WombatCommon
 				// repeatedly
 				int available = (int)(Size - Position);
 				byte[] bytes = ReadBytes(available);
+				Seek(start, SeekOrigin.Begin);
+				if (available == 0)
+					return false;
 				for (int i = 0; i < (count / available); i++)
 				{
 					WriteBytes(bytes);

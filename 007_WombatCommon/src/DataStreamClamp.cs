@@ -39,9 +39,9 @@ namespace WombatCommon
 		/// <param name="name"></param>
 		public override void SaveToFile(string name)
 		{
-			// Saves Size bytes from the wrapped stream's current position, not the start of the
-			// window, then restores the position.
+			// Saves Size bytes from the start of the window, then restores the position.
 			long start = m_clampee.Position;
+			m_clampee.Seek(m_offset, SeekOrigin.Begin);
 			byte[] content = m_clampee.ReadBytes((int)Size);
 			System.IO.File.WriteAllBytes(name, content);
 			m_clampee.Seek(start, SeekOrigin.Begin);

@@ -229,6 +229,8 @@ namespace WombatCommon
                     ArchiveError = ex.ToString();
                 }
             }
+            else
+                ArchiveError = results.Error;
             // Detection runs for every child even if unpacking failed; each failure overwrites
             // ArchiveError, so only the last one is kept.
             foreach (ViewableObject c in Children)
@@ -310,9 +312,17 @@ namespace WombatCommon
                         throw new RuntimeCannotFindFileException(Children[i].SymbolTable.GetOrThrowString("filename"));
 
                     IDataSource ds = Children[i].DataSource;
-                    // If no clamp sits in the chain, ds ends up null and the assignment throws.
                     while (ds != null && !(ds is DataSourceClamp))
                         ds = ds.Parent;
+                    // With no offset or size there is no clamp yet: the entry is the whole file.
+                    if (ds == null)
+                    {
+                        ds = new DataSourceClamp(null, 0, (int)screw.DataSource.Size, Children[i].SymbolTable.GetOrThrowString("name"));
+                        if (Children[i].DataSource == null)
+                            Children[i].DataSource = ds;
+                        else
+                            Children[i].DataSource.ReparentTop(ds);
+                    }
                     ds.Parent = screw.DataSource;
                     Children[i].SymbolTable.Remove("filename");
                 }

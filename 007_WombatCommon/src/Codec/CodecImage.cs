@@ -598,7 +598,16 @@ namespace WombatCommon.Codec
 										for (Int32 UseBit = AlphaStartPosition; UseBit < AlphaStartPosition + AlphaLength; UseBit++)
 										{
 											Int32 thisBit = (data[realOffset + bipm[UseBit] + sideBits + ByteOffset] >> (7 - i2)) & 0x1;
-											ThisAlpha += (thisBit << (UseBit - AlphaStartPosition));
+											if (bitStride == 1)
+											{
+												// Packed alpha bits follow the index, most significant first.
+												ThisAlpha += thisBit << (AlphaLength - 1 - (UseBit - AlphaStartPosition));
+												i2++;
+											}
+											else
+											{
+												ThisAlpha += (thisBit << (UseBit - AlphaStartPosition));
+											}
 										}
 										// Alpha bits equal to the mask value mean transparent.
 										output[outputPlace++] = (byte)(ThisAlpha == altMask ? 0 : 0xFF);
@@ -613,8 +622,12 @@ namespace WombatCommon.Codec
 									i2++;
 								}
 							}
-							// Skips the padding between the image width and the stride.
-							ByteOffset += (stride - width);
+							// Skips the padding between the image width and the stride, a pixel's bits
+							// each when packed and one bit each in planes; whole bytes go to
+							// ByteOffset and i2 keeps the bits used of the last.
+							i2 += (stride - width) * (bitStride == 1 ? view.TotalBits : 1);
+							ByteOffset += (i2 - 1) / 8;
+							i2 = (i2 - 1) % 8 + 1;
 						}
 					}
 				}

@@ -64,7 +64,8 @@ namespace WombatCommon.Codec
 							result.DataStream.ReadByte();
 							int cv = ((result.DataStream.ReadByte() >> 4) & 0xF) * 3;
 							Color c = Color.FromArgb(CodecImage.Default16Palette[cv], CodecImage.Default16Palette[cv + 1], CodecImage.Default16Palette[cv + 2]);
-							g.FillRectangle(new SolidBrush(c), new Rectangle(x * 8, y * 16, 8, 16));
+							using (SolidBrush brush = new SolidBrush(c))
+								g.FillRectangle(brush, new Rectangle(x * 8, y * 16, 8, 16));
 						}
 					}
 
@@ -80,10 +81,12 @@ namespace WombatCommon.Codec
 							// The low nibble of the attribute gives the foreground colour.
 							int cv = (result.DataStream.ReadByte() & 0xF) * 3;
 							Color c = Color.FromArgb(CodecImage.Default16Palette[cv], CodecImage.Default16Palette[cv + 1], CodecImage.Default16Palette[cv + 2]);
-							g.DrawString(chr.ToString(), f, new SolidBrush(c), new PointF(x * 8, y * 16));
+							using (SolidBrush brush = new SolidBrush(c))
+								g.DrawString(chr.ToString(), f, brush, new PointF(x * 8, y * 16));
 						}
 					}
 					g.Dispose();
+					f.Dispose();
 					data.Object = bmp;
 					return data;
 				}

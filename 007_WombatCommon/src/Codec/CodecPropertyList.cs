@@ -124,9 +124,11 @@ namespace WombatCommon.Codec
                         foreach (var pair in result.Table.Objects)
                         {
                             var text = Stringify( pair.Value);
+                            // Values in a row are separated by tabs, so the saved text of one
+                            // list is its values on a single line.
+                            if (row.Count > 0)
+                                build.Append('\t');
                             row.Add(text);
-                            // Values in a row are appended with no separator, so the saved text of
-                            // one list is its values run together on a single line.
                             build.Append(text);
                         }
 

@@ -25,7 +25,7 @@ namespace WombatCommon.Codec
                 success = true;
 
                 // An explicit string-data entry takes priority over the stream bytes.
-                if (result.Table.Has("string-data"))
+                if (result.Table != null && result.Table.Has("string-data"))
                     bakedData.Append(result.Table.GetOrThrowString("string-data"));
                 else
                 {

@@ -19,14 +19,13 @@ namespace WombatCommon.ImageHelpers {
         public DirectBitmap(int width, int height, bool alpha) {
             Width = width;
             Height = height;
-            // The buffer is sized with no row padding, while the stride below may be padded. For
-            // example, a 3×2 RGB image gives 18 bytes, but rows are 12 bytes apart, so GDI+
-            // reaches byte 24.
-            Bits = new byte[width * height * (alpha ? 4 : 3)];
-            BitsHandle = System.Runtime.InteropServices.GCHandle.Alloc(Bits, System.Runtime.InteropServices.GCHandleType.Pinned);
+            // The buffer holds every padded row. For example, a 3×2 RGB image has rows 12 bytes
+            // apart, so it takes 24 bytes.
             int stride = width * (alpha ? 4 : 3);
             if (stride % 4 != 0)
                 stride += (4 - (stride % 4)); // Make sure stride is a multiple of 4
+            Bits = new byte[stride * height];
+            BitsHandle = System.Runtime.InteropServices.GCHandle.Alloc(Bits, System.Runtime.InteropServices.GCHandleType.Pinned);
             Bitmap = new Bitmap(width, height, stride, alpha ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb, BitsHandle.AddrOfPinnedObject());
         }
 

@@ -80,11 +80,13 @@ namespace WombatCommon.ImageHelpers {
                             int imgX = thisTile % tilesPerX;
                             int imgY = thisTile / tilesPerX;
 
-                            g.DrawImage(m_bitmap, new Rectangle(gridX * m_gridX, gridY * m_gridY, m_gridX, m_gridY), imgX * m_gridX, imgY * m_gridY, m_gridX, m_gridY, GraphicsUnit.Pixel);
+                            dg.DrawImage(m_bitmap, new Rectangle(gridX * m_gridX, gridY * m_gridY, m_gridX, m_gridY), imgX * m_gridX, imgY * m_gridY, m_gridX, m_gridY, GraphicsUnit.Pixel);
                         }
                     }
                 }
             }
+            g.DrawImage(map, new Point(x, y));
+            map.Dispose();
         }
 
         public override int Width {

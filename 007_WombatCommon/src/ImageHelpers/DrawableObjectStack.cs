@@ -11,7 +11,7 @@ namespace WombatCommon.ImageHelpers {
 
         public override void Draw(Graphics g, int x, int y) {
             foreach (IDrawableObject obj in m_children) {
-                obj.Draw(g, 0, 0);
+                obj.Draw(g, x, y);
             }
         }
          

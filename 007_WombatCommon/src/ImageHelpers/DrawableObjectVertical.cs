@@ -12,8 +12,7 @@ namespace WombatCommon.ImageHelpers {
 
         public override void Draw(Graphics g, int x, int y) {
             foreach (IDrawableObject obj in m_children) {
-                // Children are drawn at x = 0, not at the x passed in.
-                obj.Draw(g, 0, y);
+                obj.Draw(g, x, y);
                 y += obj.Height;
             }
         }

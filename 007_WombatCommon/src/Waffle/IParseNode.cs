@@ -7,7 +7,7 @@ using WombatCommon.Internal;
 namespace WombatCommon.Waffle {
     /// <summary>
     /// Emits IL that reads a named value from the current stream into the symbol table. For "data"
-    /// the bytes are skipped instead. Slots are 0 = amount and 1 = signature or array count.
+    /// the bytes are skipped instead. Slots are 0 = amount, 1 = signature and 2 = array count.
     /// </summary>
     internal class ParseTreeNodeReadComplex : ParseTreeNode {
         private string m_name;
@@ -17,8 +17,8 @@ namespace WombatCommon.Waffle {
             m_name = name;
             m_type = type;
 
-            // Three slots are reserved so the accessors can index before any child is set. Slot 2
-            // is never read by this class.
+            // Three slots are reserved so the accessors can index before any child is set. Slot 2,
+            // the array count, is never read by Emit.
             m_nodes.Add(null);
             m_nodes.Add(null);
             m_nodes.Add(null);
@@ -42,15 +42,12 @@ namespace WombatCommon.Waffle {
             }
         }
 
-        /// <summary>
-        /// This shares slot 1 with SignatureNode, so setting one replaces the other.
-        /// </summary>
         public ParseTreeNode ArrayCountNode {
             get {
-                return m_nodes[1];
+                return m_nodes[2];
             }
             set {
-                m_nodes[1] = value;
+                m_nodes[2] = value;
             }
         }
 
@@ -290,9 +287,6 @@ namespace WombatCommon.Waffle {
 
             ConditionNode.Emit(context);
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(Int64));
-            // The condition is truncated to 32 bits before the test, so a value whose low 32 bits
-            // are all zero counts as false. For example, 0x100000000 tests false.
-            context.Generator.Emit(OpCodes.Conv_I4);
             context.Generator.Emit(OpCodes.Brfalse, skipLabel);
             context.Generator.Emit(OpCodes.Br, context.m_currentSkipIf);
             context.Generator.MarkLabel(skipLabel);

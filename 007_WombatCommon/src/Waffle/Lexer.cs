@@ -283,7 +283,7 @@ namespace WombatCommon.Waffle
 		{
 			if (GiveSingleEmitter(false, ignoreDash) != null)
 				return true;
-			else if (IsCurrent(TokenType.AssignTo))
+			else if (IsCurrent(TokenType.AssignTo) || IsCurrent(TokenType.Exclamation))
 				return true;
 			else if (IsCurrent(TokenType.ForwardSlash) || IsCurrent(TokenType.LessThan) || IsCurrent(TokenType.GreaterThan))
 				return true;
@@ -560,6 +560,7 @@ namespace WombatCommon.Waffle
 							tokenString = "";
 							m_currentState = InternalState.Whitespace;
 							m_currentLine += 1;
+							m_currentIndex += 1;
 							return returnToken;
 						}
 						break;

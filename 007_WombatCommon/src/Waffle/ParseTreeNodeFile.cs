@@ -109,7 +109,7 @@ namespace WombatCommon.Waffle
             var skipIf = context.Generator.DefineLabel();
             var skipIfB = context.Generator.DefineLabel();
 
-            var tmp = context.Generator.DeclareLocal(typeof(int));
+            var tmp = context.Generator.DeclareLocal(typeof(long));
 
             // Skip-if jumps land after the body, at the condition test, so a skipped pass still
             // restores the parent scope.
@@ -119,9 +119,6 @@ namespace WombatCommon.Waffle
             context.Generator.MarkLabel(skipIf);
             m_nodes[0].Emit(context);
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(long));
-            // The condition is truncated to 32 bits; a long whose low 32 bits are zero, such as
-            // 4294967296, counts as false.
-            context.Generator.Emit(OpCodes.Conv_I4);
             // Stored once and tested twice, for building the object and for ending the loop, so
             // the expression is evaluated only once per pass.
             context.Generator.Emit(OpCodes.Stloc, tmp);

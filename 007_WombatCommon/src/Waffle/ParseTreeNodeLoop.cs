@@ -138,8 +138,6 @@ namespace WombatCommon.Waffle
             context.Generator.MarkLabel(loopLabel);
             expression.Emit(context);
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(long));
-            // Truncated to 32 bits, so a long with zero low bits counts as false.
-            context.Generator.Emit(OpCodes.Conv_I4);
             context.Generator.Emit(OpCodes.Brfalse, exitLabel);
             blockCallback.Invoke(context);
 
@@ -184,7 +182,6 @@ namespace WombatCommon.Waffle
             blockCallback.Invoke(context);
             expression.Emit(context);
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(long));
-            context.Generator.Emit(OpCodes.Conv_I4);
             context.Generator.Emit(OpCodes.Brfalse, exitLabel);
 
             if (variableName != null)
