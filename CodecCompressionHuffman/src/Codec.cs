@@ -14,15 +14,15 @@ namespace CodecCompressionHuffman{
 			return new HashSet<String>();
 		}
 		
-		private nodestruct[] nodes = new nodestruct[255];
-		private struct nodestruct{
+		private Node[] nodes = new Node[255];
+		private struct Node{
 			public UInt16 bit0;
 			public UInt16 bit1;
 		}
 		
 		public ICodec.Result Run(DataStreamBase stream, SymbolTable table, List<ICodec.Result> resultsList){
 			List<object> inTable = (List<object>)table.GetOrThrow("huff-table");
-			for(Int32 i = 0; i < 255; i++){
+			for(Int32 i = 0; i < nodes.Length; i++){
 				// Each node uses four table entries, two little-endian 16-bit links, so the table
 				// needs 1020 entries.
 				nodes[i].bit0 = (UInt16)((Int64)inTable[(i * 4) + 0] + ((Int64)inTable[(i * 4) + 1] << 8));
@@ -30,26 +30,26 @@ namespace CodecCompressionHuffman{
 			}
 			
 			Int32 decompressedSize = 0;
-			Int32 sizeBeforeChecks = 0;
+			Int32 compressedSize = 0;
 			
 			if(table.GetIntOrDefault("use-inline-expanded-size", -1) != -1){
 				decompressedSize = (Int32)stream.ReadUnsigned32();
-				sizeBeforeChecks = (Int32)(stream.Size - 4);
+				compressedSize = (Int32)(stream.Size - 4);
 			} else{
 				decompressedSize = table.GetIntOrDefault("decompressed-size", -1);
-				sizeBeforeChecks = (Int32)stream.Size;
+				compressedSize = (Int32)stream.Size;
 			}
 			
 			// Each input bit emits at most one byte, so output is capped by input bits: 10 input
 			// bytes allow at most 80 output bytes.
-			Int64 maxOutput = (Int64)sizeBeforeChecks * 8;
+			Int64 maxOutput = (Int64)compressedSize * 8;
 			Int32 capacity = decompressedSize;
 			if(capacity > maxOutput){
 				capacity = (Int32)Math.Max(maxOutput, 0);
 			}
 			
 			DataStreamBase outFile = new DataStreamMemory(capacity);
-			UInt64 didSomethingCount = 0;
+			UInt64 bytesRead = 0;
 			UInt64 uncompBytes = 0;
 			
 			UInt16 index = 0xfe;
@@ -62,7 +62,7 @@ namespace CodecCompressionHuffman{
 				// 0, ending the byte.
 				current = 1;
 				inB = stream.ReadByte();
-				didSomethingCount++;
+				bytesRead++;
 				do{
 					if((inB & current) != 0){
 						link = nodes[index].bit1;
@@ -87,7 +87,7 @@ namespace CodecCompressionHuffman{
 					
 					current <<= 1;
 				}while(uncompBytes < (UInt64)decompressedSize && current != 0);
-			}while(didSomethingCount < (UInt64)sizeBeforeChecks && uncompBytes < (UInt64)decompressedSize);
+			}while(bytesRead < (UInt64)compressedSize && uncompBytes < (UInt64)decompressedSize);
 			
 			return new ICodec.Result(null, null, outFile, null);
 		}

@@ -6,7 +6,7 @@ using WombatCommon.Codec;
 
 namespace CodecCompressionPKLITE
 {
-    public class Codec : WombatCommon.Codec.ICodecAssembly
+    public class Codec : ICodecAssembly
     {
         public string GetName()
         {
@@ -22,9 +22,9 @@ namespace CodecCompressionPKLITE
         /// Reads a prefix code of 1 to 10 bits for the high byte of a match distance. A leading 1
         /// bit gives 0 from a single bit, and larger values take longer codes, up to 31.
         /// </summary>
-        public int GetLength2(DataStreamBase stream)
+        public int GetOffsetHigh(DataStreamBase stream)
         {
-            int length2;
+            int offsetHigh;
 
             if (stream.ReadBit16L(true) == 0)
             {
@@ -34,31 +34,31 @@ namespace CodecCompressionPKLITE
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 1;
+                            offsetHigh = 1;
                         }
                         else
                         {
-                            length2 = 2;
+                            offsetHigh = 2;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 3;
+                            offsetHigh = 3;
                         }
                         else
                         {
-                            length2 = 4;
+                            offsetHigh = 4;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 5;
+                        offsetHigh = 5;
                     }
                     else
                     {
-                        length2 = 6;
+                        offsetHigh = 6;
                     }
                 }
                 else if (stream.ReadBit16L(true) == 0)
@@ -69,44 +69,44 @@ namespace CodecCompressionPKLITE
                         {
                             if (stream.ReadBit16L(true) == 0)
                             {
-                                length2 = 7;
+                                offsetHigh = 7;
                             }
                             else
                             {
-                                length2 = 8;
+                                offsetHigh = 8;
                             }
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 9;
+                            offsetHigh = 9;
                         }
                         else
                         {
-                            length2 = 10;
+                            offsetHigh = 10;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 11;
+                            offsetHigh = 11;
                         }
                         else
                         {
-                            length2 = 12;
+                            offsetHigh = 12;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 13;
+                        offsetHigh = 13;
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 14;
+                        offsetHigh = 14;
                     }
                     else
                     {
-                        length2 = 15;
+                        offsetHigh = 15;
                     }
                 }
                 else if (stream.ReadBit16L(true) == 0)
@@ -117,40 +117,40 @@ namespace CodecCompressionPKLITE
                         {
                             if (stream.ReadBit16L(true) == 0)
                             {
-                                length2 = 16;
+                                offsetHigh = 16;
                             }
                             else
                             {
-                                length2 = 17;
+                                offsetHigh = 17;
                             }
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 18;
+                            offsetHigh = 18;
                         }
                         else
                         {
-                            length2 = 19;
+                            offsetHigh = 19;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 20;
+                            offsetHigh = 20;
                         }
                         else
                         {
-                            length2 = 21;
+                            offsetHigh = 21;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 22;
+                        offsetHigh = 22;
                     }
                     else
                     {
-                        length2 = 23;
+                        offsetHigh = 23;
                     }
                 }
                 else if (stream.ReadBit16L(true) == 0)
@@ -159,53 +159,53 @@ namespace CodecCompressionPKLITE
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            length2 = 24;
+                            offsetHigh = 24;
                         }
                         else
                         {
-                            length2 = 25;
+                            offsetHigh = 25;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 26;
+                        offsetHigh = 26;
                     }
                     else
                     {
-                        length2 = 27;
+                        offsetHigh = 27;
                     }
                 }
                 else if (stream.ReadBit16L(true) == 0)
                 {
                     if (stream.ReadBit16L(true) == 0)
                     {
-                        length2 = 28;
+                        offsetHigh = 28;
                     }
                     else
                     {
-                        length2 = 29;
+                        offsetHigh = 29;
                     }
                 }
                 else if (stream.ReadBit16L(true) == 0)
                 {
-                    length2 = 30;
+                    offsetHigh = 30;
                 }
                 else
                 {
-                    length2 = 31;
+                    offsetHigh = 31;
                 }
             }
             else
             {
-                length2 = 0;
+                offsetHigh = 0;
             }
 
-            return length2;
+            return offsetHigh;
         }
 
         public ICodec.Result Run(DataStreamBase stream, SymbolTable table, List<ICodec.Result> resultsList)
         {
-            List<byte> outputCrypt = new List<byte>();
+            List<byte> body = new List<byte>();
             byte[] extraStart = new byte[] { };
 
             int version = table.GetOrThrowInt("pklite-version");
@@ -224,7 +224,7 @@ namespace CodecCompressionPKLITE
                 // a fixed key.
                 clearStream.Seek(-2, System.IO.SeekOrigin.End);
                 stream.Seek(0x312, System.IO.SeekOrigin.Begin);
-                ushort key = (ushort)0x127E;
+                ushort key = 0x127E;
                 for (int i = 0; i < 310; i++)
                 {
                     ushort newKey = (ushort)stream.ReadUnsigned16();
@@ -267,61 +267,61 @@ namespace CodecCompressionPKLITE
             {
                 if (stream.ReadBit16L(true) != 0)
                 {
-                    int count2 = 0;
+                    int count = 0;
                     if (stream.ReadBit16L(true) == 1)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 2;
+                            count = 2;
                         }
                         else
                         {
-                            count2 = 3;
+                            count = 3;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 4;
+                            count = 4;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 5;
+                            count = 5;
                         }
                         else
                         {
-                            count2 = 6;
+                            count = 6;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 7;
+                            count = 7;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 8;
+                            count = 8;
                         }
                         else
                         {
-                            count2 = 9;
+                            count = 9;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 10;
+                            count = 10;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 11;
+                            count = 11;
                         }
                         else
                         {
-                            count2 = 12;
+                            count = 12;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
@@ -340,89 +340,89 @@ namespace CodecCompressionPKLITE
                             {
                                 break;
                             }
-                            count2 = 25 + (int)x;
+                            count = 25 + (int)x;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 13;
+                            count = 13;
                         }
                         else
                         {
-                            count2 = 14;
+                            count = 14;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 15;
+                            count = 15;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 16;
+                            count = 16;
                         }
                         else
                         {
-                            count2 = 17;
+                            count = 17;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 18;
+                            count = 18;
                         }
                         else if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 19;
+                            count = 19;
                         }
                         else
                         {
-                            count2 = 20;
+                            count = 20;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
                         if (stream.ReadBit16L(true) == 0)
                         {
-                            count2 = 21;
+                            count = 21;
                         }
                         else
                         {
-                            count2 = 22;
+                            count = 22;
                         }
                     }
                     else if (stream.ReadBit16L(true) == 0)
                     {
-                        count2 = 23;
+                        count = 23;
                     }
                     else
                     {
-                        count2 = 24;
+                        count = 24;
                     }
 
                     int offset = 0;
 
-                    if (count2 != 2)
+                    if (count != 2)
                     {
                         // The prefix code gives the high byte of the distance, 0 to 31, and the
                         // next stream byte gives the low byte; high 3 and low 0x10 make a distance
                         // of 0x310. Two-byte matches skip the high part, so their distance is at
                         // most 255.
-                        offset += GetLength2(stream) << 8;
+                        offset += GetOffsetHigh(stream) << 8;
                     }
 
                     offset = (int)(offset + stream.ReadUnsigned8());
                     // The match source is measured back from the current end of the output; an
                     // offset larger than the output so far makes the index negative and the copy
                     // throws.
-                    offset = outputCrypt.Count - offset;
-                    for (int i = 0; i < count2; i++)
+                    offset = body.Count - offset;
+                    for (int i = 0; i < count; i++)
                     {
                         // Bytes are copied one at a time so a match may overlap the bytes it is
                         // producing, as when the distance is smaller than the count; with distance
                         // 1 and count 5 the last byte is repeated five times.
-                        outputCrypt.Add(outputCrypt[offset + i]);
+                        body.Add(body[offset + i]);
                     }
                 }
                 else
@@ -435,11 +435,11 @@ namespace CodecCompressionPKLITE
                         // have been taken and before any further bit read.
                         b ^= (byte)stream.BitstreamBitsAvailable;
                     }
-                    outputCrypt.Add(b);
+                    body.Add(b);
                 }
             }
 
-            outputCrypt.AddRange(extraStart);
+            body.AddRange(extraStart);
 
             List<byte> reloc = new List<byte>();
 
@@ -450,14 +450,14 @@ namespace CodecCompressionPKLITE
                 long numReloc = stream.ReadUnsigned8();
                 while (numReloc != 0)
                 {
-                    byte segment = (byte)stream.ReadUnsigned8();
-                    byte segment2 = (byte)stream.ReadUnsigned8();
+                    byte segmentLow = (byte)stream.ReadUnsigned8();
+                    byte segmentHigh = (byte)stream.ReadUnsigned8();
                     for (int i = 0; i < numReloc; i++)
                     {
                         reloc.Add((byte)stream.ReadUnsigned8());
                         reloc.Add((byte)stream.ReadUnsigned8());
-                        reloc.Add(segment);
-                        reloc.Add(segment2);
+                        reloc.Add(segmentLow);
+                        reloc.Add(segmentHigh);
                     }
                     numReloc = stream.ReadUnsigned8();
                 }
@@ -484,26 +484,26 @@ namespace CodecCompressionPKLITE
                 }
             }
 
-            int offset3 = 0;
+            int padding = 0;
             if (version == 5)
             {
                 // Pads the version 5 header, 0x3E bytes plus the table, to a multiple of 512
                 // bytes; 0x3E plus 8 table bytes needs 0x1BA bytes of padding, and an exact fit
                 // gives 0 instead of 0x200.
-                offset3 = 0x200 - (0x3E + reloc.Count) % 0x200;
-                if (offset3 == 0x200)
+                padding = 0x200 - (0x3E + reloc.Count) % 0x200;
+                if (padding == 0x200)
                 {
-                    offset3 = 0;
+                    padding = 0;
                 }
             }
             else if (version == 12 || version == 15)
             {
                 // Pads the 0x1C-byte header plus the table to a whole paragraph; 0x1C plus 12
                 // bytes is 40, so 8 bytes of padding are added.
-                offset3 = 0x10 - (0x1C + reloc.Count) % 0x10;
-                if (offset3 == 0x10)
+                padding = 0x10 - (0x1C + reloc.Count) % 0x10;
+                if (padding == 0x10)
                 {
-                    offset3 = 0;
+                    padding = 0;
                 }
             }
 
@@ -522,75 +522,65 @@ namespace CodecCompressionPKLITE
             }
             else if (version == 12 || version == 15)
             {
-                int hdrSize = 0x1C + reloc.Count + offset3;
+                int hdrSize = 0x1C + reloc.Count + padding;
                 // The file length is stored as the byte count in the last 512-byte page and the
                 // number of pages rounded up; a total of 0x500 gives 0x100 and 3.
-                int modulo = (hdrSize + outputCrypt.Count) % 0x200;
-                outputStream.WriteUnsigned16((ushort)modulo);
-                int btot = (hdrSize + outputCrypt.Count) / 0x200;
-                if (modulo != 0)
+                int lastPageBytes = (hdrSize + body.Count) % 0x200;
+                outputStream.WriteUnsigned16((ushort)lastPageBytes);
+                int pages = (hdrSize + body.Count) / 0x200;
+                if (lastPageBytes != 0)
                 {
-                    btot++;
+                    pages++;
                 }
-                outputStream.WriteUnsigned16((ushort)btot);
+                outputStream.WriteUnsigned16((ushort)pages);
 
                 outputStream.WriteUnsigned16((ushort)(reloc.Count / 4));
-                int header = hdrSize / 0x10;
-                outputStream.WriteUnsigned16((ushort)header);
+                outputStream.WriteUnsigned16((ushort)(hdrSize / 0x10));
                 // The minimum allocation is the requested extra paragraphs plus the packed body's
                 // size in paragraphs, minus the unpacked size in paragraphs. The cast keeps only
                 // the low 16 bits, so a negative or oversized result wraps.
-                long minalloc = minExtraParagraphs + (stream.Size - table.GetOrThrowInt("headerParagraphs") * 0x10) / 0x10 - outputCrypt.Count / 0x10;
+                long minalloc = minExtraParagraphs + (stream.Size - table.GetOrThrowInt("headerParagraphs") * 0x10) / 0x10 - body.Count / 0x10;
                 outputStream.WriteUnsigned16((ushort)minalloc);
 
                 // The last 10 bytes of the packed file hold the original stack and entry values,
                 // in the order the header fields follow.
                 stream.Seek(-10, System.IO.SeekOrigin.End);
-
-                ushort l1, l2, l3;
-                l1 = (ushort)stream.ReadUnsigned16();
-                outputStream.WriteUnsigned16(l1);
-                l2 = (ushort)stream.ReadUnsigned16();
-                outputStream.WriteUnsigned16(l2);
-                l3 = (ushort)stream.ReadUnsigned16();
-                outputStream.WriteUnsigned16(l3);
+                outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
+                outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
+                outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
 
                 if (version == 12)
                 {
                     outputStream.WriteUnsigned16(0); // checksum
-                    l1 = (ushort)stream.ReadUnsigned16();
-                    outputStream.WriteUnsigned16(l1);
-                    l2 = (ushort)stream.ReadUnsigned16();
-                    outputStream.WriteUnsigned16(l2);
+                    outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
+                    outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
 
                     outputStream.WriteUnsigned16(0x1C); // relocation table location
                     outputStream.WriteUnsigned16(0); // always zero
                 }
                 else if (version == 15)
                 {
-                    l1 = (ushort)stream.ReadUnsigned16();
-                    outputStream.WriteUnsigned16(l1); // checksum
+                    outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16()); // checksum
 
 
                     // The entry offset and segment point just past the unpacked image, at the
                     // appended start bytes.
-                    outputStream.WriteUnsigned16((ushort)((outputCrypt.Count - extraStart.Length) % 0x10));
-                    outputStream.WriteUnsigned16((ushort)((outputCrypt.Count - extraStart.Length) / 0x10));
+                    outputStream.WriteUnsigned16((ushort)((body.Count - extraStart.Length) % 0x10));
+                    outputStream.WriteUnsigned16((ushort)((body.Count - extraStart.Length) / 0x10));
 
                     outputStream.WriteUnsigned16(0x1C); // relocation table location
 
-                    l1 = (ushort)stream.ReadUnsigned16();
-                    outputStream.WriteUnsigned16(l1);
+                    outputStream.WriteUnsigned16((ushort)stream.ReadUnsigned16());
                 }
             }
 
             outputStream.WriteBytes(reloc.ToArray());
-            for (int i = 0; i < offset3; i++)
+            for (int i = 0; i < padding; i++)
             {
                 outputStream.WriteUnsigned8(0);
             }
 
-            outputStream.WriteBytes(outputCrypt.ToArray());
+            outputStream.WriteBytes(body.ToArray());
             return new ICodec.Result(null, null, outputStream, null);
         }
     }

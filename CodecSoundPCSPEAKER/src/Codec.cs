@@ -29,7 +29,7 @@ namespace CodecSoundPCSPEAKER
             {
                 // Tone frequency is freqdiv / freq Hz, e.g. freqdiv 2000 and freq 4 give 500 Hz.
                 if (freq != 0)
-                    value = 5000.0 * Math.Sin(2.0 * Math.PI * (double)freqdiv / (double)freq * t);
+                    value = 5000.0 * Math.Sin(2.0 * Math.PI * freqdiv / freq * t);
                 else
                     value = 0.0;
                 // These two tests clamp every sample to +5000 or -5000, making a square wave; a
@@ -66,10 +66,10 @@ namespace CodecSoundPCSPEAKER
 
             // Write the stream buffer to the next thing.
             output.Seek(0, System.IO.SeekOrigin.Begin);
-            resultsList.Add(new ICodec.Result("sound", outputSymbols, output, (ViewableObject)null));
+            resultsList.Add(new ICodec.Result("sound", outputSymbols, output, null));
 
             // The input is handed back unchanged.
-            return new ICodec.Result((string)null, (SymbolTable)null, input, (ViewableObject)null);
+            return new ICodec.Result(null, null, input, null);
         }
     }
 }

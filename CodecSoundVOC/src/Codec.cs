@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using WombatCommon;
 using WombatCommon.Codec;
 
@@ -27,11 +25,6 @@ namespace CodecSoundVOC
             public ushort    usFileFormat;           /* File format, 4=PCM-16-bits */
             public ushort    usTimeConstant;         /* Sampling time constant */
             public long      lSamplesPerSeconds;     /* Sampling rate in samples per second. */
-
-            public CFileInfo()
-            {
-
-            }
         };
 
         CFileInfo sFileInfo;
@@ -136,15 +129,15 @@ namespace CodecSoundVOC
 
             if (input.Position < input.Size)
             {
-                byte param;
+                byte blockType;
                 int lLen;
                 do
                 {
-                    param = input.ReadByte();
+                    blockType = input.ReadByte();
 
                     lLen = 0;
 
-                    switch (param)
+                    switch (blockType)
                     {
                         case 1: // Voice Data
                             lLen = (int)input.ReadUnsigned24();
@@ -192,7 +185,7 @@ namespace CodecSoundVOC
                             sFileInfo.usTimeConstant = (ushort)input.ReadUnsigned16();
                             sFileInfo.usFileFormat = input.ReadByte();
                             sFileInfo.ucChannels = input.ReadByte();
-                            param = input.ReadByte();
+                            blockType = input.ReadByte();
                             lLen = (int)input.ReadUnsigned24();
                             lLen -= 2;
                             input.Seek(2, SeekOrigin.Current);
@@ -215,7 +208,7 @@ namespace CodecSoundVOC
                             break;
                     }
                 }
-                while ((param != 0) && (input.Position < input.Size));
+                while ((blockType != 0) && (input.Position < input.Size));
             }
 
             SymbolTable addSymbols = symbols.CloneAllNoRootUnflattenedNoFile();
