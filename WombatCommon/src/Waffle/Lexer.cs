@@ -237,7 +237,7 @@ namespace WombatCommon.Waffle
 		/// lets identifiers contain dashes, as in "pascal-string". The line counter advances only
 		/// when emitNewLine is set, so probing calls have no side effect.
 		/// </summary>
-		private Token GiveSingleEmitter(bool emitNewLine = false, bool ignoreDash = false)
+		private Token SingleCharacterToken(bool emitNewLine = false, bool ignoreDash = false)
 		{
 			if (IsCurrent(TokenType.OpenBrace))
 				return new Token() { TokenData = "{", TokenType = TokenType.OpenBrace, Line = m_currentLine };
@@ -281,7 +281,7 @@ namespace WombatCommon.Waffle
 		/// </summary>
 		private bool IsSpecialCharacter(bool ignoreDash = false)
 		{
-			if (GiveSingleEmitter(false, ignoreDash) != null)
+			if (SingleCharacterToken(false, ignoreDash) != null)
 				return true;
 			else if (IsCurrent(TokenType.AssignTo) || IsCurrent(TokenType.Exclamation))
 				return true;
@@ -367,13 +367,13 @@ namespace WombatCommon.Waffle
 						{
 							m_currentState = InternalState.String;
 						}
-						else if (GiveSingleEmitter() != null)
+						else if (SingleCharacterToken() != null)
 						{
 							// The second call passes emitNewLine, so the line count advances only
 							// once per newline.
-							var emitter = GiveSingleEmitter(true);
+							var token = SingleCharacterToken(true);
 							m_currentIndex += 1;
-							return emitter;
+							return token;
 						}
 						else if (IsCurrent(TokenType.AssignTo))
 						{
@@ -712,20 +712,20 @@ namespace WombatCommon.Waffle
 							if ((m_currentFile.Length - m_currentIndex) < 3)
 								throw new LexerInvalidEscapeSequenceException(m_currentLine, CurrentChar);
 
-							char nextBit = m_currentFile[m_currentIndex + 1];
-							char secondBit = m_currentFile[m_currentIndex + 2];
+							char firstDigit = m_currentFile[m_currentIndex + 1];
+							char secondDigit = m_currentFile[m_currentIndex + 2];
 
-							if ((nextBit < '0' || nextBit > '9') &&
-								 (nextBit < 'a' || nextBit > 'f') &&
-								 (nextBit < 'A' || nextBit > 'F'))
+							if ((firstDigit < '0' || firstDigit > '9') &&
+								 (firstDigit < 'a' || firstDigit > 'f') &&
+								 (firstDigit < 'A' || firstDigit > 'F'))
 								throw new LexerInvalidEscapeSequenceException(m_currentLine, CurrentChar);
 
-							if ((secondBit < '0' || secondBit > '9') &&
-								 (secondBit < 'a' || secondBit > 'f') &&
-								 (secondBit < 'A' || secondBit > 'F'))
+							if ((secondDigit < '0' || secondDigit > '9') &&
+								 (secondDigit < 'a' || secondDigit > 'f') &&
+								 (secondDigit < 'A' || secondDigit > 'F'))
 								throw new LexerInvalidEscapeSequenceException(m_currentLine, CurrentChar);
 
-							int value = int.Parse("" + nextBit + secondBit, System.Globalization.NumberStyles.HexNumber);
+							int value = int.Parse("" + firstDigit + secondDigit, System.Globalization.NumberStyles.HexNumber);
 							tokenString += (Char)value;
 							m_currentIndex += 2;
 						}

@@ -5,11 +5,8 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
-using System.Runtime;
 
 using WombatCommon.Codec;
-
-using NAudio.Wave;
 
 namespace WombatCommon.Waffle
 {
@@ -121,11 +118,9 @@ namespace WombatCommon.Waffle
             if (parseTree.m_rootNode.IsOrHas(typeof(ParseTreeNodeFile)))
             {
                 Label notUsedLabel = ilGen.DefineLabel();
-                // Argument 3 is the run mode as an int, and 2 is RunMode.Unpack under the enum's
-                // declaration order (FindWUID=0, View=1, Unpack=2). Reordering RunMode breaks this
-                // comparison silently.
+                // Argument 3 is the run mode as an int.
                 ilGen.Emit(OpCodes.Ldarg_3);
-                ilGen.Emit(OpCodes.Ldc_I4_2);
+                ilGen.Emit(OpCodes.Ldc_I4, (int)RunMode.Unpack);
                 ilGen.Emit(OpCodes.Bne_Un, notUsedLabel);
                  // Only Unpack returns the collected List<ViewableObject>; every other mode falls
                  // through to the null return.

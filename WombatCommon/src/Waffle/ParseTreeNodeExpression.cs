@@ -167,8 +167,7 @@ namespace WombatCommon.Waffle
             {
                 if (m_nodes[0] is ParseTreeNodeExpression)
                 {
-                    var node = (m_nodes[0] as ParseTreeNodeExpression);
-                    return node;
+                    return m_nodes[0] as ParseTreeNodeExpression;
                 }
             }
             else

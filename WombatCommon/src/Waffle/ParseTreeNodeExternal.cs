@@ -108,7 +108,7 @@ namespace WombatCommon.Waffle
             context.Generator.Emit(OpCodes.Ldloc, context.m_externalStack);
             // Pop must mirror the Push above; an unbalanced block would leave the wrong stream in
             // local 1.
-            context.Generator.Emit(OpCodes.Callvirt, typeof(Stack<DataStreamBase>).GetMethod((typeof(Stack<DataStreamBase>).GetMethod("Pop", new Type[] { })).Name, new Type[] { }));
+            context.Generator.Emit(OpCodes.Callvirt, typeof(Stack<DataStreamBase>).GetMethod("Pop", new Type[] { }));
             context.Generator.Emit(OpCodes.Stloc_1);
             // Pop file stream
             context.GenerateLoadSymbols();

@@ -55,7 +55,7 @@ namespace WombatCommon.Waffle
         /// statement's scope and no bottom data source, a pass that skip-if cut short leaves
         /// nothing to the next.
         /// </summary>
-        private void EmitBlockA(CompileContext context)
+        private void EmitPassBody(CompileContext context)
         {
             context.Generator.Emit(OpCodes.Ldnull);
             context.Generator.Emit(OpCodes.Stloc, context.m_fileDataSourceBottom);
@@ -68,14 +68,14 @@ namespace WombatCommon.Waffle
         }
 
         /// <summary>
-        /// Argument 3 is the phase; only when it equals 2 is a viewable object built from the
+        /// Argument 3 is the run mode; only in Unpack mode is a viewable object built from the
         /// bottom data source and the current scope and added to the unpack result.
         /// </summary>
-        private void EmitBlockB(CompileContext context)
+        private void EmitAddViewable(CompileContext context)
         {
             var skipIfInterpret = context.Generator.DefineLabel();
             context.Generator.Emit(OpCodes.Ldarg_3);
-            context.Generator.Emit(OpCodes.Ldc_I4_2);
+            context.Generator.Emit(OpCodes.Ldc_I4, (int)Module.RunMode.Unpack);
             context.Generator.Emit(OpCodes.Bne_Un, skipIfInterpret);
             context.Generator.Emit(OpCodes.Ldloc, context.m_unpackResult);
             context.Generator.Emit(OpCodes.Ldloc, context.m_fileDataSourceBottom);
@@ -91,8 +91,8 @@ namespace WombatCommon.Waffle
         /// </summary>
         private void EmitBlock(CompileContext context)
         {
-            EmitBlockA(context);
-            EmitBlockB(context);
+            EmitPassBody(context);
+            EmitAddViewable(context);
             context.GenerateSymbolTableSetToParent();
             context.Generator.Emit(OpCodes.Ldnull);
             context.Generator.Emit(OpCodes.Stloc, context.m_fileDataSourceBottom);
@@ -109,22 +109,22 @@ namespace WombatCommon.Waffle
             var skipIf = context.Generator.DefineLabel();
             var skipIfB = context.Generator.DefineLabel();
 
-            var tmp = context.Generator.DeclareLocal(typeof(long));
+            var condition = context.Generator.DeclareLocal(typeof(long));
 
             // Skip-if jumps land after the body, at the condition test, so a skipped pass still
             // restores the parent scope.
             context.m_currentSkipIf = skipIf;
             context.Generator.MarkLabel(skipWhile);
-            EmitBlockA(context);
+            EmitPassBody(context);
             context.Generator.MarkLabel(skipIf);
             m_nodes[0].Emit(context);
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(long));
             // Stored once and tested twice, for building the object and for ending the loop, so
             // the expression is evaluated only once per pass.
-            context.Generator.Emit(OpCodes.Stloc, tmp);
-            context.Generator.Emit(OpCodes.Ldloc, tmp);
+            context.Generator.Emit(OpCodes.Stloc, condition);
+            context.Generator.Emit(OpCodes.Ldloc, condition);
             context.Generator.Emit(OpCodes.Brfalse, skipIfB);
-            EmitBlockB(context);
+            EmitAddViewable(context);
             context.Generator.MarkLabel(skipIfB);
             
             // Set datasource to parent
@@ -132,7 +132,7 @@ namespace WombatCommon.Waffle
             context.Generator.Emit(OpCodes.Ldnull);
             context.Generator.Emit(OpCodes.Stloc, context.m_fileDataSourceBottom);
 
-            context.Generator.Emit(OpCodes.Ldloc, tmp);
+            context.Generator.Emit(OpCodes.Ldloc, condition);
             context.Generator.Emit(OpCodes.Brfalse, skipLoopEnd); // End loop if expression is false
             context.Generator.Emit(OpCodes.Br, skipWhile);
             context.Generator.MarkLabel(skipLoopEnd);

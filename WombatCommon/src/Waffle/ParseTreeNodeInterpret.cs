@@ -29,19 +29,18 @@ namespace WombatCommon.Waffle
             var skipUnpack = context.Generator.DefineLabel();
             var skipUnregistered = context.Generator.DefineLabel();
             var skipAll = context.Generator.DefineLabel();
-            var skipSkipIf = context.Generator.DefineLabel();
+            var skipModeCheck = context.Generator.DefineLabel();
 
-            // If analysis phase or normal phase
+            // View mode always runs the decoder; otherwise only ViewSymbols mode does and every
+            // other mode skips the whole statement.
             context.Generator.Emit(OpCodes.Ldarg_3);
-            context.Generator.Emit(OpCodes.Ldc_I4_1);
-            // Phase 1 always runs the decoder; otherwise only phase 4 does and every other phase
-            // skips the whole statement.
-            context.Generator.Emit(OpCodes.Beq, skipSkipIf);
+            context.Generator.Emit(OpCodes.Ldc_I4, (int)Module.RunMode.View);
+            context.Generator.Emit(OpCodes.Beq, skipModeCheck);
 
             context.Generator.Emit(OpCodes.Ldarg_3);
-            context.Generator.Emit(OpCodes.Ldc_I4_4);
+            context.Generator.Emit(OpCodes.Ldc_I4, (int)Module.RunMode.ViewSymbols);
             context.Generator.Emit(OpCodes.Bne_Un, skipAll);
-            context.Generator.MarkLabel(skipSkipIf);
+            context.Generator.MarkLabel(skipModeCheck);
             
             // Check if the registry has it
             {
@@ -49,9 +48,9 @@ namespace WombatCommon.Waffle
                     context.m_currentWUIDCodecs.Add((ValueNode as ParseTreeNodeString).ToString());
                 ValueNode.Emit(context);
                 context.Generator.Emit(OpCodes.Call, typeof(CodecRegistry).GetMethod("Get", new Type[] { typeof(string) }));
-                var cod = context.Generator.DeclareLocal(typeof(ICodec));
-                context.Generator.Emit(OpCodes.Stloc, cod);
-                context.Generator.Emit(OpCodes.Ldloc, cod);
+                var codec = context.Generator.DeclareLocal(typeof(ICodec));
+                context.Generator.Emit(OpCodes.Stloc, codec);
+                context.Generator.Emit(OpCodes.Ldloc, codec);
                 // A registered decoder is used first; the assembly registry is only a fallback.
                 context.Generator.Emit(OpCodes.Brtrue, skipUnpack);
 
@@ -67,18 +66,18 @@ namespace WombatCommon.Waffle
                 // Argument 6 is the result list; it is loaded before the decoder so Add receives
                 // the decoder's result.
                 context.Generator.Emit(OpCodes.Ldarg, 6);
-                context.Generator.Emit(OpCodes.Ldloc, cod);
+                context.Generator.Emit(OpCodes.Ldloc, codec);
                 if (!m_preload) // Decode 
                 {
                     context.Generator.Emit(OpCodes.Ldloc_1);
                     context.Generator.Emit(OpCodes.Ldloc_0);
                     context.Generator.Emit(OpCodes.Ldloc, context.m_viewableObject);
-                    context.Generator.Emit(OpCodes.Callvirt, typeof(ICodec).GetMethod((typeof(ICodec).GetMethod("Decode", new Type[] { typeof(DataStreamBase), typeof(SymbolTable), typeof(ViewableObject) }).Name), new Type[] { typeof(DataStreamBase), typeof(SymbolTable), typeof(ViewableObject) }));
+                    context.Generator.Emit(OpCodes.Callvirt, typeof(ICodec).GetMethod("Decode", new Type[] { typeof(DataStreamBase), typeof(SymbolTable), typeof(ViewableObject) }));
                 }
                 else // Preload
                 {
                     context.Generator.Emit(OpCodes.Ldloc_0);
-                    context.Generator.Emit(OpCodes.Callvirt, typeof(ICodec).GetMethod((typeof(ICodec).GetMethod("Preload", new Type[] { typeof(SymbolTable) }).Name), new Type[] { typeof(SymbolTable) }));
+                    context.Generator.Emit(OpCodes.Callvirt, typeof(ICodec).GetMethod("Preload", new Type[] { typeof(SymbolTable) }));
                 }
                 context.Generator.Emit(OpCodes.Callvirt, typeof(List<ICodec.Result>).GetMethod("Add", new Type[] { typeof(ICodec.Result) }));
                 context.Generator.Emit(OpCodes.Br, skipAll);

@@ -60,44 +60,44 @@ namespace WombatCommon.Waffle
             context.Generator.Emit(OpCodes.Unbox_Any, typeof(long));
             // The count is truncated to 32 bits before being compared.
             context.Generator.Emit(OpCodes.Conv_I4);
-            var tmp = context.Generator.DeclareLocal(typeof(int));
-            context.Generator.Emit(OpCodes.Stloc, tmp);
-            LocalBuilder varTmp = null;
+            var remaining = context.Generator.DeclareLocal(typeof(int));
+            context.Generator.Emit(OpCodes.Stloc, remaining);
+            LocalBuilder index = null;
 
             if (variableName != null)
             {
-                varTmp = context.Generator.DeclareLocal(typeof(long));
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)0);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
+                index = context.Generator.DeclareLocal(typeof(long));
+                context.Generator.Emit(OpCodes.Ldc_I8, 0L);
+                context.Generator.Emit(OpCodes.Stloc, index);
 
                 // The index local is visible to nodes compiled inside the block through the loop
                 // indexer, and is removed after the body is emitted.
-                context.m_loopIndexer.Add(variableName, varTmp);
+                context.m_loopIndexer.Add(variableName, index);
             }
 
             context.Generator.MarkLabel(loopLabel);
 
-            context.Generator.Emit(OpCodes.Ldloc, tmp);
+            context.Generator.Emit(OpCodes.Ldloc, remaining);
             context.Generator.Emit(OpCodes.Ldc_I4_0);
             context.Generator.Emit(OpCodes.Ble, exitLabel);
             blockCallback.Invoke(context);
 
             context.Generator.MarkLabel(skipLabel);
 
-            context.Generator.Emit(OpCodes.Ldloc, tmp);
+            context.Generator.Emit(OpCodes.Ldloc, remaining);
             context.Generator.Emit(OpCodes.Ldc_I4_1);
             context.Generator.Emit(OpCodes.Sub);
-            context.Generator.Emit(OpCodes.Stloc, tmp);
+            context.Generator.Emit(OpCodes.Stloc, remaining);
 
             if (variableName != null)
             {
                 context.GenerateLoadSymbols();
                 context.Generator.Emit(OpCodes.Ldstr, variableName);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)1);
+                context.Generator.Emit(OpCodes.Ldloc, index);
+                context.Generator.Emit(OpCodes.Ldc_I8, 1L);
                 context.Generator.Emit(OpCodes.Add);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
+                context.Generator.Emit(OpCodes.Stloc, index);
+                context.Generator.Emit(OpCodes.Ldloc, index);
                 context.Generator.Emit(OpCodes.Box, typeof(long));
                 context.Generator.Emit(OpCodes.Callvirt, typeof(SymbolTable).GetMethod("Add", new Type[] { typeof(string), typeof(object) }));
 
@@ -126,13 +126,13 @@ namespace WombatCommon.Waffle
                 context.m_currentSkipIf = loopLabel;
             }
 
-            LocalBuilder varTmp = null;
+            LocalBuilder index = null;
             if (variableName != null)
             {
-                varTmp = context.Generator.DeclareLocal(typeof(long));
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)0);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
-                context.m_loopIndexer.Add(variableName, varTmp);
+                index = context.Generator.DeclareLocal(typeof(long));
+                context.Generator.Emit(OpCodes.Ldc_I8, 0L);
+                context.Generator.Emit(OpCodes.Stloc, index);
+                context.m_loopIndexer.Add(variableName, index);
             }
 
             context.Generator.MarkLabel(loopLabel);
@@ -145,11 +145,11 @@ namespace WombatCommon.Waffle
             {
                 context.GenerateLoadSymbols();
                 context.Generator.Emit(OpCodes.Ldstr, variableName);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)1);
+                context.Generator.Emit(OpCodes.Ldloc, index);
+                context.Generator.Emit(OpCodes.Ldc_I8, 1L);
                 context.Generator.Emit(OpCodes.Add);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
+                context.Generator.Emit(OpCodes.Stloc, index);
+                context.Generator.Emit(OpCodes.Ldloc, index);
                 context.Generator.Emit(OpCodes.Box, typeof(long));
                 context.Generator.Emit(OpCodes.Callvirt, typeof(SymbolTable).GetMethod("Add", new Type[] { typeof(string), typeof(object) }));
 
@@ -169,13 +169,13 @@ namespace WombatCommon.Waffle
             var loopLabel = context.Generator.DefineLabel();
             var exitLabel = context.Generator.DefineLabel();
 
-            LocalBuilder varTmp = null;
+            LocalBuilder index = null;
             if (variableName != null)
             {
-                varTmp = context.Generator.DeclareLocal(typeof(long));
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)0);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
-                context.m_loopIndexer.Add(variableName, varTmp);
+                index = context.Generator.DeclareLocal(typeof(long));
+                context.Generator.Emit(OpCodes.Ldc_I8, 0L);
+                context.Generator.Emit(OpCodes.Stloc, index);
+                context.m_loopIndexer.Add(variableName, index);
             }
 
             context.Generator.MarkLabel(loopLabel); 
@@ -188,11 +188,11 @@ namespace WombatCommon.Waffle
             {
                 context.GenerateLoadSymbols();
                 context.Generator.Emit(OpCodes.Ldstr, variableName);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldc_I8, (long)1);
+                context.Generator.Emit(OpCodes.Ldloc, index);
+                context.Generator.Emit(OpCodes.Ldc_I8, 1L);
                 context.Generator.Emit(OpCodes.Add);
-                context.Generator.Emit(OpCodes.Stloc, varTmp);
-                context.Generator.Emit(OpCodes.Ldloc, varTmp);
+                context.Generator.Emit(OpCodes.Stloc, index);
+                context.Generator.Emit(OpCodes.Ldloc, index);
                 context.Generator.Emit(OpCodes.Box, typeof(long));
                 context.Generator.Emit(OpCodes.Callvirt, typeof(SymbolTable).GetMethod("Add", new Type[] { typeof(string), typeof(object) }));
 

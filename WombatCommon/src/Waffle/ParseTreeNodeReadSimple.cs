@@ -62,7 +62,7 @@ namespace WombatCommon.Waffle
                 ArrayCountNode.Emit(context);
                 // Arrays are read by type name and count through one generic method and are not
                 // boxed here.
-                context.Generator.Emit(OpCodes.Callvirt, typeof(DataStreamBase).GetMethod((typeof(DataStreamBase).GetMethod("ReadSimpleArray", new Type[] { typeof(string), typeof(object) }).Name), new Type[] { typeof(string), typeof(object) }));
+                context.Generator.Emit(OpCodes.Callvirt, typeof(DataStreamBase).GetMethod("ReadSimpleArray", new Type[] { typeof(string), typeof(object) }));
             }
             
             // Duplicate right away for signature checker

@@ -110,20 +110,20 @@ namespace WombatCommon.Waffle
 						}
 					}
 
-					// The condition becomes (original) and (mode == 0), so top-level ifs only fire
-					// when the mode is 0. The original expression is nested as one operand so its
-					// own operators stay grouped.
+					// The condition becomes (original) and (mode == FindWUID), so top-level ifs
+					// only fire when detecting. The original expression is nested as one operand
+					// so its own operators stay grouped.
 					var oldExpression = (node.ExpressionNode as ParseTreeNodeExpression);
 					var newExpression = new ParseTreeNodeExpression();
 					node.ExpressionNode = newExpression;
 					newExpression.AddNode(oldExpression);
 					var op1 = new ParseTreeNodeOperator("and");
 					newExpression.AddNode(op1);
-					var newnewexpression = new ParseTreeNodeExpression();
-					newnewexpression.AddNode(new ParseTreeNodeGetMode());
-					newnewexpression.AddNode(new ParseTreeNodeOperator("=="));
-					newnewexpression.AddNode(new ParseTreeNodeNumber(0));
-					newExpression.AddNode(newnewexpression);
+					var modeExpression = new ParseTreeNodeExpression();
+					modeExpression.AddNode(new ParseTreeNodeGetMode());
+					modeExpression.AddNode(new ParseTreeNodeOperator("=="));
+					modeExpression.AddNode(new ParseTreeNodeNumber((long)Module.RunMode.FindWUID));
+					newExpression.AddNode(modeExpression);
 
 					m_parseTree.m_rootNode.AddNode(node);
 				}
@@ -423,7 +423,7 @@ namespace WombatCommon.Waffle
 									}
 								case "write":
 									{
-										ParseTreeNode tmpWriteNode = null;
+										ParseTreeNode atNode = null;
 
 										// The write location must come before "frequency" or the
 										// type. In the frequency form the location read here is
@@ -431,7 +431,7 @@ namespace WombatCommon.Waffle
 										if ((string)m_lexer.Peek().TokenData == "at")
 										{
 											m_lexer.LexNext();
-											tmpWriteNode = ParseExpression();
+											atNode = ParseExpression();
 										}
 
 										if ((string)m_lexer.Peek().TokenData == "frequency")
@@ -449,9 +449,9 @@ namespace WombatCommon.Waffle
 										}
 
 										var node = new ParseTreeNodeWriteSimple((string)GetOrThrow(Lexer.TokenType.ReadSimple).TokenData);
-										if (tmpWriteNode != null)
+										if (atNode != null)
 										{
-											node.AtNode = tmpWriteNode;
+											node.AtNode = atNode;
 										}
 										node.ExpressionNode = ParseExpression();
 										nodesBlock.AddNode(node);
@@ -568,7 +568,7 @@ namespace WombatCommon.Waffle
 							var nameTok = GetOrThrow(Lexer.TokenType.Identifier);
 							// An optional "== expr" after the name sets a signature for the read
 							// value.
-							var expressionNode = CheckDataAlways();
+							var expressionNode = ParseSignature();
 
 							// A simple read must end its line; end of file here raises an error.
 							GetOrThrow(Lexer.TokenType.EndOfLine);
@@ -602,7 +602,7 @@ namespace WombatCommon.Waffle
 							}
 
 							var nameTok = GetOrThrow(Lexer.TokenType.Identifier);
-							var expressionNode = CheckDataAlways();
+							var expressionNode = ParseSignature();
 							GetOrThrow(Lexer.TokenType.EndOfLine);
 							var node = new ParseTreeNodeReadComplex((string)token.TokenData, (string)nameTok.TokenData);
 							node.AmountNode = amountNode;
@@ -661,7 +661,7 @@ namespace WombatCommon.Waffle
 			return node;
 		}
 
-		private ParseTreeNode CheckDataAlways()
+		private ParseTreeNode ParseSignature()
 		{
 			if (m_lexer.Peek().TokenType == Lexer.TokenType.Math && (string)m_lexer.Peek().TokenData == "==")
 			{
@@ -846,11 +846,11 @@ namespace WombatCommon.Waffle
 						if ((string)token.TokenData == "exists")
 						{
 							m_lexer.LexNext();
-							var x = new ParseTreeNodeExists();
+							var existsNode = new ParseTreeNodeExists();
 							GetOrThrow(Lexer.TokenType.OpenBracket);
-							x.ExpressionNode = ParseExpression();
+							existsNode.ExpressionNode = ParseExpression();
 							GetOrThrow(Lexer.TokenType.CloseBracket);
-							expr.AddNode(x);
+							expr.AddNode(existsNode);
 							lastWasVariable = true;
 						}
 						else
@@ -1073,27 +1073,27 @@ namespace WombatCommon.Waffle
 					var ifNode = node as ParseTreeNodeIf;
 					// We need to reasonably detect file-format and if-n-mode variables that won't be cleanly sorted by MarkWUID patching
 					// If they declare 'folder' or hold anything other than declarations and wuids, they are not cleanly sorted by MarkWUIDPatching.
-					bool isSimple = false;
+					bool needsHoisting = false;
 
 					// Counts the leading TrueNode entries that are declarations or MarkWUIDs,
-					// stopping at the first other node. A "folder" declaration sets isSimple but
-					// does not stop the count. Example: [Declare a, MarkWUID, Read x] gives
-					// hackyCut = 2. Only entries before hackyCut stay in the if body.
-					int hackyCut = 0;
+					// stopping at the first other node. A "folder" declaration sets needsHoisting
+					// but does not stop the count. Example: [Declare a, MarkWUID, Read x] gives
+					// leadingCount = 2. Only entries before leadingCount stay in the if body.
+					int leadingCount = 0;
 					foreach (var trueNode in ifNode.TrueNode.Nodes)
 					{
 						if (!(trueNode is ParseTreeNodeDeclare) && !(trueNode is ParseTreeNodeMarkWUID))
 						{
-							isSimple = true;
+							needsHoisting = true;
 							break;
 						}					
 						else if (trueNode is ParseTreeNodeDeclare && ((trueNode as ParseTreeNodeDeclare).Name == "folder"))
 						{
-							isSimple = true;
+							needsHoisting = true;
 						}
-						hackyCut++;
+						leadingCount++;
 					}
-					if (isSimple)
+					if (needsHoisting)
 					{
 						// create an "internal" wuid for the true block
 						var wuidContainer = new WUIDContainer("__internal__" + m_autoWUID);
@@ -1113,7 +1113,7 @@ namespace WombatCommon.Waffle
 						// nodes removed now live in the hoisted block. If a "folder" declaration
 						// came before the cut, it stays here, while the hoisted block never gets
 						// it.
-						ifNode.TrueNode.m_nodes.RemoveRange(hackyCut, ifNode.TrueNode.m_nodes.Count - hackyCut);
+						ifNode.TrueNode.m_nodes.RemoveRange(leadingCount, ifNode.TrueNode.m_nodes.Count - leadingCount);
 
 						// insert it before the if node
 						m_parseTree.m_rootNode.m_nodes.Insert(i, block);

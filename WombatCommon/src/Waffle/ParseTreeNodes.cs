@@ -208,7 +208,7 @@ namespace WombatCommon.Waffle {
             context.Generator.Emit(OpCodes.Ldloc_1);
             // The clamp starts at offset 0 from the stream's current position, boxed as the
             // constructor takes an object.
-            context.Generator.Emit(OpCodes.Ldc_I8, (long)0);
+            context.Generator.Emit(OpCodes.Ldc_I8, 0L);
             context.Generator.Emit(OpCodes.Box, typeof(long));
             context.Generator.Emit(OpCodes.Newobj, typeof(DataStreamClamp).GetConstructor(new Type[] { typeof(DataStreamBase), typeof(object) }));
             var clamp = context.Generator.DeclareLocal(typeof(DataStreamClamp));
