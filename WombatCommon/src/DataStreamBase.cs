@@ -301,10 +301,10 @@ namespace WombatCommon
 			var bytes = ReadBytes((int)(long)length);
 			// The text is cut at the first zero byte; the full length is still consumed from the
 			// stream.
-			int nonNull = Array.IndexOf(bytes, (byte)0);
-			if (nonNull != -1)
+			int firstNull = Array.IndexOf(bytes, (byte)0);
+			if (firstNull != -1)
 			{
-				bytes = bytes.Take(nonNull).ToArray();
+				bytes = bytes.Take(firstNull).ToArray();
 			}
 			
 			return System.Text.Encoding.UTF8.GetString(bytes);
@@ -481,7 +481,6 @@ namespace WombatCommon
 			
 		public void Copy(object from, object length)
 		{
-			long pos = Position;
 			long copyFrom = (long)from;
 			long copyLength = (long)length;
 			if(copyFrom < 0)

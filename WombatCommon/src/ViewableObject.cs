@@ -307,8 +307,8 @@ namespace WombatCommon
             {
                 if (Children[i].SymbolTable.Has("filename"))
                 {
-                    ViewableObject screw = Children[i].FindByName(Children[i].SymbolTable.Get("filename"));
-                    if (screw == null)
+                    ViewableObject namedFile = Children[i].FindByName(Children[i].SymbolTable.Get("filename"));
+                    if (namedFile == null)
                         throw new RuntimeCannotFindFileException(Children[i].SymbolTable.GetOrThrowString("filename"));
 
                     IDataSource ds = Children[i].DataSource;
@@ -317,13 +317,13 @@ namespace WombatCommon
                     // With no offset or size there is no clamp yet: the entry is the whole file.
                     if (ds == null)
                     {
-                        ds = new DataSourceClamp(null, 0, (int)screw.DataSource.Size, Children[i].SymbolTable.GetOrThrowString("name"));
+                        ds = new DataSourceClamp(null, 0, (int)namedFile.DataSource.Size, Children[i].SymbolTable.GetOrThrowString("name"));
                         if (Children[i].DataSource == null)
                             Children[i].DataSource = ds;
                         else
                             Children[i].DataSource.ReparentTop(ds);
                     }
-                    ds.Parent = screw.DataSource;
+                    ds.Parent = namedFile.DataSource;
                     Children[i].SymbolTable.Remove("filename");
                 }
             }
@@ -364,19 +364,18 @@ namespace WombatCommon
                     return;
                 }
 
-                IDataSource temp = DataSource;
+                IDataSource originalSource = DataSource;
 
                 //exe packer build-in minization detection.
-                if (temp is DataSourceFile && (temp as DataSourceFile).Fullname.ToLower().EndsWith(".exe"))
+                if (originalSource is DataSourceFile && (originalSource as DataSourceFile).Fullname.ToLower().EndsWith(".exe"))
                 {
                     var exerun = WUIDRegistry.Find("exe-DOS").m_module.Run(this, "exe-DOS", Module.RunMode.ViewSymbols);
                     if (exerun.Error == null)
                     {
-                        SymbolTable fft = exerun.Table.Get("file-format") as SymbolTable;
-                        if (fft != null && fft.GetString("exe-compression") != "")
+                        SymbolTable exeFormat = exerun.Table.Get("file-format") as SymbolTable;
+                        if (exeFormat != null && exeFormat.GetString("exe-compression") != "")
                         {
-                            DataSourceRunFunction temp2 = new DataSourceRunFunction(DataSource, fft.GetString("exe-compression"), fft.CloneJustThisUnflattenedNoFile());
-                            DataSource = temp2;
+                            DataSource = new DataSourceRunFunction(DataSource, exeFormat.GetString("exe-compression"), exeFormat.CloneJustThisUnflattenedNoFile());
                         }
                     }
                 }
@@ -390,7 +389,7 @@ namespace WombatCommon
                 {
                     // If detection throws, the original stream is restored so the wrapper doesn't
                     // stick.
-                    DataSource = temp;
+                    DataSource = originalSource;
                     return;
                 }
 

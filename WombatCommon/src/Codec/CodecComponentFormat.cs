@@ -50,14 +50,14 @@ namespace WombatCommon.Codec
 			HashSet<char> dup = new HashSet<char>();
 
 			FullName = format;
-			int StartAt = 0;
+			int startAt = 0;
 			// Fields are laid out in string order, each starting where the previous ended;
 			// "R5G6B5" gives StartAt 0, 5 and 11 with TotalBits 16.
 			for (int i = 0; i < format.Length / 2; i++)
 			{
 				// Which field is this?
 				FormatField field = new FormatField();
-				field.StartAt = StartAt;
+				field.StartAt = startAt;
 				char c = format[(i * 2)];
 				switch (c)
 				{
@@ -110,7 +110,7 @@ namespace WombatCommon.Codec
 				TotalBits += bits;
 				field.Length = bits;
 				m_fields.Add(field);
-				StartAt += bits;
+				startAt += bits;
 			}
 		}
 	}

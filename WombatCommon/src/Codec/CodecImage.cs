@@ -254,8 +254,8 @@ namespace WombatCommon.Codec
 			// If this is a blank layer, make that now
 			if (table.Has("format") && table.GetOrThrowString("format").ToLower() == "blank")
 			{
-				DrawableObjectBlank layer2 = new DrawableObjectBlank(currentLayout, (Int32)(Int64)table.Get("width"), (Int32)(Int64)table.Get("height"));
-				currentLayout.m_children.Add(layer2);
+				DrawableObjectBlank blank = new DrawableObjectBlank(currentLayout, (Int32)(Int64)table.Get("width"), (Int32)(Int64)table.Get("height"));
+				currentLayout.m_children.Add(blank);
 				return;
 			}
 
@@ -498,9 +498,9 @@ namespace WombatCommon.Codec
 								{
 									// Interlaced planes, each holding a group
 									// of pixels of a given width
-									Int32 Width = width / interlaced;
+									Int32 GroupWidth = width / interlaced;
 									Int32 IndexGroupOff = x / interlaced;
-									newReadAt = ((IndexGroupOff / Width) + (x % interlaced)) * Width * height + (y * Width) + IndexGroupOff;
+									newReadAt = ((IndexGroupOff / GroupWidth) + (x % interlaced)) * GroupWidth * height + (y * GroupWidth) + IndexGroupOff;
 								}
 								Int32 ColorIndex = data[realOffset + newReadAt];
 								// The palette is RGB but output is written blue first.
@@ -517,25 +517,25 @@ namespace WombatCommon.Codec
 				}
 				else
 				{
-					Int32 altMask = symbolTable.GetIntOrDefault("alpha-mask", 0);
+					Int32 alphaMask = symbolTable.GetIntOrDefault("alpha-mask", 0);
 
 					// Preempt the drawing with a bit-offset matrix
-					Int32[] bipm = new Int32[view.TotalBits];
-					for (int z = 0; z < bipm.Length; z++)
+					Int32[] planeOffsets = new Int32[view.TotalBits];
+					for (int z = 0; z < planeOffsets.Length; z++)
 					{
-						bipm[z] = z * (MultiplyFactor / 8);
+						planeOffsets[z] = z * (MultiplyFactor / 8);
 					}
 
 					if (symbolTable.Has("plane-offset"))
 					{
-						object pbo = symbolTable.Get("plane-offset");
-						if (pbo is List<object>)
+						object planeOffsetValue = symbolTable.Get("plane-offset");
+						if (planeOffsetValue is List<object>)
 						{
-							List<object> cool = (pbo as List<object>);
-							bipm = new Int32[cool.Count];
-							for (int m = 0; m < bipm.Length; m++)
+							List<object> planeOffsetList = (planeOffsetValue as List<object>);
+							planeOffsets = new Int32[planeOffsetList.Count];
+							for (int m = 0; m < planeOffsets.Length; m++)
 							{
-								bipm[m] = (Int32)(Int64)cool[m];
+								planeOffsets[m] = (Int32)(Int64)planeOffsetList[m];
 							}
 						}
 					}
@@ -573,7 +573,7 @@ namespace WombatCommon.Codec
 								Int32 literalIndex = 0;
 								for (Int32 UseBit = IndexStartPosition; UseBit < IndexStartPosition + IndexLength; UseBit++)
 								{
-									Int32 thisBit = (data[realOffset + bipm[UseBit] + sideBits + ByteOffset] >> (7 - i2)) & 0x1;
+									Int32 thisBit = (data[realOffset + planeOffsets[UseBit] + sideBits + ByteOffset] >> (7 - i2)) & 0x1;
 									if (bitStride == 1)
 									{
 										// Packed data reads the index most significant bit first;
@@ -597,7 +597,7 @@ namespace WombatCommon.Codec
 										Int32 ThisAlpha = 0;
 										for (Int32 UseBit = AlphaStartPosition; UseBit < AlphaStartPosition + AlphaLength; UseBit++)
 										{
-											Int32 thisBit = (data[realOffset + bipm[UseBit] + sideBits + ByteOffset] >> (7 - i2)) & 0x1;
+											Int32 thisBit = (data[realOffset + planeOffsets[UseBit] + sideBits + ByteOffset] >> (7 - i2)) & 0x1;
 											if (bitStride == 1)
 											{
 												// Packed alpha bits follow the index, most significant first.
@@ -610,7 +610,7 @@ namespace WombatCommon.Codec
 											}
 										}
 										// Alpha bits equal to the mask value mean transparent.
-										output[outputPlace++] = (byte)(ThisAlpha == altMask ? 0 : 0xFF);
+										output[outputPlace++] = (byte)(ThisAlpha == alphaMask ? 0 : 0xFF);
 									}
 									else
 									{

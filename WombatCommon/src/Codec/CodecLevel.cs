@@ -1,6 +1,3 @@
-using System.Drawing.Imaging;
-using WombatCommon.Waffle;
-
 namespace WombatCommon.Codec
 {
 	public class CodecLevel : ICodec

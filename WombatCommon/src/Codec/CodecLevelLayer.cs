@@ -1,5 +1,3 @@
-using WombatCommon.Waffle;
-
 namespace WombatCommon.Codec
 {
 	public class CodecLevelLayer : ICodec

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using WombatCommon.Waffle;
 using WombatCommon.ImageHelpers;
 
@@ -84,20 +83,20 @@ namespace WombatCommon.Codec
 			byte[] pal = ReadPalette(input, size, format);
 			
 			// Assign a copy of the palette as byte's into an array
-			List<object> loc = new List<object>();
+			List<object> values = new List<object>();
 			for (int i = 0; i < pal.Length; i++)
 			{
-				loc.Add((Int64)pal[i]);
+				values.Add((Int64)pal[i]);
 			}
 			// Stored in the parent table as Int64 values, so images defined alongside pick it up
 			// as their palette.
-			symbolTable.GetParent().Add("palette", loc);
+			symbolTable.GetParent().Add("palette", values);
 
-			SymbolTable st = new SymbolTable();
-			byte[] palW = DrawPalette(pal, st);
-			st.Add("format", "R8G8B8");
-			DataStreamBase res = new DataStreamMemory(palW);
-			return new Result("palette", st, res, viewable);
+			SymbolTable swatchTable = new SymbolTable();
+			byte[] swatch = DrawPalette(pal, swatchTable);
+			swatchTable.Add("format", "R8G8B8");
+			DataStreamBase res = new DataStreamMemory(swatch);
+			return new Result("palette", swatchTable, res, viewable);
 		}
 
 		public override Result Preload(SymbolTable symbols)

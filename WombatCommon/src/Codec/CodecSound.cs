@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Xml.Serialization;
 using NAudio.Wave;
 
 namespace WombatCommon.Codec
@@ -42,18 +41,18 @@ namespace WombatCommon.Codec
             var data = new List<byte>();
 
             // Check that at least one exists
-            bool isGood = false;
+            bool hasSound = false;
             // A first pass makes sure a sound result exists, so no sound results give null instead
             // of an empty WAV.
             foreach (var result in results)
             {
                 if (result.CodecName == "sound")
                 {
-                    isGood = true;
+                    hasSound = true;
                     break;
                 }
             }
-            if (!isGood)
+            if (!hasSound)
                 return null;
 
             foreach (var result in results)

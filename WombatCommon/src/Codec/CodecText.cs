@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Xml.Serialization;
 
 namespace WombatCommon.Codec
 {
@@ -14,7 +13,7 @@ namespace WombatCommon.Codec
         //.........................................................
         public override ICodecFinal.BakedData Bake(List<Result> results)
         {
-            var bakedData = new StringBuilder();
+            var text = new StringBuilder();
 
             bool success = false;
             foreach (var result in results)
@@ -26,7 +25,7 @@ namespace WombatCommon.Codec
 
                 // An explicit string-data entry takes priority over the stream bytes.
                 if (result.Table != null && result.Table.Has("string-data"))
-                    bakedData.Append(result.Table.GetOrThrowString("string-data"));
+                    text.Append(result.Table.GetOrThrowString("string-data"));
                 else
                 {
                     // remove 0's
@@ -35,7 +34,7 @@ namespace WombatCommon.Codec
                     // inside the text stay.
                     while (buffer.Length > 0 && buffer[buffer.Length - 1] == 0)
                         buffer = buffer.Substring(0, buffer.Length - 1);
-                    bakedData.Append(buffer);
+                    text.Append(buffer);
                 }
             }
             // no output
@@ -46,7 +45,7 @@ namespace WombatCommon.Codec
             var resultObj = new BakedData();
             resultObj.DataName = "text";
             // Text from every text result is joined with no separator.
-            resultObj.Object = bakedData.ToString();
+            resultObj.Object = text.ToString();
             resultObj.Producer = this;
 
             return resultObj;

@@ -73,23 +73,23 @@ namespace WombatCommon.ImageHelpers {
             get {
                 int currentHeight = 0;
                 int currentRunWidth = 0;
-                int hieghestThisRunInLine = 0;
+                int highestThisRun = 0;
 
                 foreach (IDrawableObject obj in m_children) {
                     if (currentRunWidth + obj.Width > m_fitTo) {
-                        currentHeight += hieghestThisRunInLine;
+                        currentHeight += highestThisRun;
                         currentRunWidth = obj.Width;
-                        hieghestThisRunInLine = obj.Height;
+                        highestThisRun = obj.Height;
                     } else {
-                        if (obj.Height > hieghestThisRunInLine) {
-                            hieghestThisRunInLine = obj.Height;
+                        if (obj.Height > highestThisRun) {
+                            highestThisRun = obj.Height;
                         }
 
                         currentRunWidth += obj.Width;
                     }
                 }
 
-                currentHeight += hieghestThisRunInLine;
+                currentHeight += highestThisRun;
 
                 return currentHeight;
             }

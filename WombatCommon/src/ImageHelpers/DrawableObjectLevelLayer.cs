@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using WombatCommon.Codec;
-using WombatCommon.Internal;
 using WombatCommon.Waffle;
 
 namespace WombatCommon.ImageHelpers {
@@ -26,7 +25,7 @@ namespace WombatCommon.ImageHelpers {
             m_height = table.GetOrThrowInt("height");
             // Tiles with this index are not drawn. The default of -1 skips none unless a masked
             // value happens to equal it.
-            m_ignoreTile = (int)table.GetIntOrDefault("ignore-tile", -1);
+            m_ignoreTile = table.GetIntOrDefault("ignore-tile", -1);
 
             // Each index is ANDed with this mask. The default int.MaxValue clears only the sign
             // bit.
@@ -60,7 +59,7 @@ namespace WombatCommon.ImageHelpers {
             if (viewableObject.WUID == null)
                 throw new RuntimeCannotFindFileException(name);
 
-            WombatCommon.Waffle.Module.RunResult result = viewableObject.WUID.m_module.Run(viewableObject, viewableObject.WUID.m_WUID, WombatCommon.Waffle.Module.RunMode.ViewSymbols);
+            Module.RunResult result = viewableObject.WUID.m_module.Run(viewableObject, viewableObject.WUID.m_WUID, Module.RunMode.ViewSymbols);
             var baked = (CodecRegistry.Get("image") as CodecImage).Bake(result.CodecResults);
             m_bitmap = baked.Object as Bitmap;
         }

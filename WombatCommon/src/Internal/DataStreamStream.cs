@@ -107,22 +107,22 @@ namespace WombatCommon.Internal {
 
         public override Int64 ReadUnsigned32() {
             EnsureStreamOpen();
-            return (Int64)(m_reader.ReadUInt32());
+            return m_reader.ReadUInt32();
         }
 
         public override Int64 ReadSigned8() {
             EnsureStreamOpen();
-            return (Int64)(m_reader.ReadSByte());
+            return m_reader.ReadSByte();
         }
 
         public override Int64 ReadSigned16() {
             EnsureStreamOpen();
-            return (Int64)(m_reader.ReadInt16());
+            return m_reader.ReadInt16();
         }
 
         public override Int64 ReadSigned32() {
             EnsureStreamOpen();
-            return (Int64)(m_reader.ReadInt32());
+            return m_reader.ReadInt32();
         }
 
         public override void Seek(Int64 offset, SeekOrigin origin) {

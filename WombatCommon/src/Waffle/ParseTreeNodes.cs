@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using WombatCommon.Codec;
-using WombatCommon.Internal;
 
 namespace WombatCommon.Waffle {
     /// <summary>
